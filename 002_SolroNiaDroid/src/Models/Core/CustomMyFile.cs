@@ -1,0 +1,108 @@
+using SolroNia.Models.Core;
+using Java.IO;
+using System;
+using System.Threading.Tasks;
+
+namespace SolroNia.Droid.Models.Core
+{
+    public class CustomMyFile : MyFile, MyFile.IFileControls
+    {
+        string dataDir = Android.App.Application.Context.ApplicationInfo.DataDir + "/";
+
+        public async Task<bool> IExists(string filename)
+        {
+            try
+            {
+                File i = Android.App.Application.Context.GetFileStreamPath(dataDir + filename);
+                return i.Exists();
+            }
+            catch (FileNotFoundException e)
+            { }
+            catch (Exception e)
+            { }
+
+            return false;
+        }
+
+        public async Task<byte[]> IReadResourceBytes(string filename)
+        {
+            return null;
+        }
+
+        public async Task<byte[]> IReadFileBytes(string filename)
+        {
+            File theFile = null;
+            try
+            {
+                theFile = Android.App.Application.Context.GetFileStreamPath(filename);
+            }
+            catch (Exception e)
+            {
+                return null;
+            }
+
+            if (theFile == null || !theFile.Exists()) return null;
+
+            FileInputStream fis = null;
+            try
+            {
+                int fileSize = (int)theFile.Length();
+                byte[] result = new byte[fileSize];
+                byte[] tmp = new byte[fileSize];
+                fis = new FileInputStream(theFile);
+                int totalRead = fis.Read(result, 0, fileSize);
+                if (totalRead < fileSize)
+                {
+                    int remainingSize = fileSize - totalRead;
+                    while (remainingSize > 0)
+                    {
+                        totalRead = fis.Read(tmp, 0, remainingSize);
+                        Array.Copy(tmp, 0, result, fileSize - remainingSize, totalRead);
+                        remainingSize -= totalRead;
+                    }
+                }
+                fis.Close();
+                return result;
+            }
+            catch (IOException e)
+            {
+                throw e; //rethrow for logging
+            }
+            finally
+            {
+                if (fis != null)
+                    fis.Close();
+            }
+        }
+
+        public async Task IWrite(string filename, byte[] content, int offset, int length)
+        {
+            if (content == null) return;
+
+            try
+            {
+                File theFile = Android.App.Application.Context.GetFileStreamPath(filename);
+
+                FileOutputStream outputStream = new FileOutputStream(theFile);
+                outputStream.Write(content, offset, length);
+                outputStream.Close();
+            }
+            catch (Exception e)
+            {
+            }
+        }
+
+        public async Task IRename(String oldFilename, String newFilename)
+        {
+            try
+            {
+                File oldFile = Android.App.Application.Context.GetFileStreamPath(oldFilename);
+                File newFile = Android.App.Application.Context.GetFileStreamPath(newFilename);
+                oldFile.RenameTo(newFile);
+            }
+            catch (Exception e)
+            {
+            }
+        }
+    }
+}

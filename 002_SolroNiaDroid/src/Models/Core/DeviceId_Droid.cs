@@ -1,0 +1,17 @@
+using System.Text;
+
+namespace SolroNia.Droid.Models.Core
+{
+    public class DeviceId_Droid : SolroNia.Models.Core.DeviceId.IDeviceId
+    {
+        static string uniqueDeviceId = null;
+
+        public string GetCode()
+        {
+            if (uniqueDeviceId == null)
+                uniqueDeviceId = "a" + Android.Provider.Settings.Secure.GetString(MainActivity.Current.ContentResolver, Android.Provider.Settings.Secure.AndroidId);
+
+            return uniqueDeviceId;
+        }
+    }
+}

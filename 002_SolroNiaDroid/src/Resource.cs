@@ -1,0 +1,11 @@
+namespace SolroNia.Droid
+{
+	[global::System.CodeDom.Compiler.GeneratedCodeAttribute ("Xamarin.Android.Build.Tasks", "13.0.0.73")]
+	public partial class Resource
+	{
+		static Resource ()
+		{
+			global::Android.Runtime.ResourceIdManager.UpdateIdValues ();
+		}
+	}
+}
