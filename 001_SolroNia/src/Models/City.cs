@@ -2,7 +2,6 @@
  * Holds one stored city row with a name, icon, whole-number coordinates and a region index.
  * FullName adds the name of the State.Get entry only when a region is set.
  */
-using SolroNia.Services;
 
 namespace SolroNia.Models
 {

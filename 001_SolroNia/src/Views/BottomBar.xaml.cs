@@ -1,6 +1,4 @@
 using SolroNia.Models.Core;
-using SolroNia.Models.StationLists;
-using SolroNia.Views.Lists;
 using SolroNia.Views.Popups;
 using System;
 using Xamarin.Essentials;

@@ -249,6 +249,30 @@ namespace SolroNia.Views {
             RefreshDist();
 		}
 
+        void RefreshEcon() {
+            AddGraphPieces(AbsGraphEcon, ScrollGraphEconomy, Economy_PaintSurface);
+        }
+
+        void RefreshDist() {
+            AddGraphPieces(AbsGraphDist, ScrollGraphDistance, Distance_PaintSurface);
+        }
+
+        // One canvas per graphPieceWidth of graph; the paint handlers find their piece by index.
+        void AddGraphPieces(AbsoluteLayout graph, ScrollView scroll, EventHandler<SKPaintSurfaceEventArgs> paint) {
+            graph.Children.Clear();
+            var points = (Logbook.Current.CurrentCarVM?.history.Count ?? 0) - 1;
+            var pieces = (int)Math.Ceiling(points * 30d / graphPieceWidth);
+            for (int i = 0; i < pieces; i++) {
+                var canvas = new SKCanvasView();
+                canvas.PaintSurface += paint;
+                AbsoluteLayout.SetLayoutBounds(canvas, new Rectangle(i * graphPieceWidth, 0, graphPieceWidth, 1));
+                AbsoluteLayout.SetLayoutFlags(canvas, AbsoluteLayoutFlags.HeightProportional);
+                graph.Children.Add(canvas);
+            }
+            graph.WidthRequest = pieces * graphPieceWidth;
+            scroll.IsVisible = pieces > 0;
+        }
+
         void Distance_PaintSurface(object sender, SKPaintSurfaceEventArgs e) {
             SKCanvas canvas = e.Surface.Canvas;
             canvas.Clear();

@@ -160,7 +160,7 @@ namespace SolroNia.Views {
                 //Get the city object
                 var city=e.SelectedItem as City;
                 //Create a position
-                Position pos=new Position(city.lat/1000000,city.lng/1000000);
+                Position pos=new Position(city.lat/1000000.0,city.lng/1000000.0);
                 //Clear the selection
                 (sender as ListView).SelectedItem=null;
 

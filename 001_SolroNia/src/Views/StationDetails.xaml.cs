@@ -373,7 +373,7 @@ namespace SolroNia.Views
             Site station = BindingContext as Site;
             if (station != null)
             {
-                Location location = new Location(station.lat, station.lng);
+                Xamarin.Essentials.Location location = new Xamarin.Essentials.Location(station.lat, station.lng);
 
                 var options = new MapLaunchOptions
                 {

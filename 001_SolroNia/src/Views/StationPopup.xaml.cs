@@ -61,6 +61,9 @@ namespace SolroNia.Views {
 
             Current_SizeChanged ( null, null );
 
+            // The street view button sits just above this popup, once it is first shown.
+            if ( StreetViewButton.Current == null && Parent is Grid grid ) grid.Children.Insert ( grid.Children.IndexOf ( this ) + 1, new StreetViewButton () );
+
             IsVisible = true;
 
             if ( Logbook.Current.isOpen ) {
@@ -245,7 +248,7 @@ namespace SolroNia.Views {
 
                         try {
 
-                            new Location ( station.lat, station.lng ).OpenMapsAsync ( new MapLaunchOptions { NavigationMode = NavigationMode.Transit, Name = station.getTitle } );
+                            new Xamarin.Essentials.Location ( station.lat, station.lng ).OpenMapsAsync ( new MapLaunchOptions { NavigationMode = NavigationMode.Transit, Name = station.getTitle } );
 
                         } catch ( Exception ) {
 

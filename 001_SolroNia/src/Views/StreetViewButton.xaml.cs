@@ -22,6 +22,7 @@ namespace SolroNia.Views
 
             MainPage.Current.SizeChanged += MainPage_SizeChanged;
             StationPopup.Current.SizeChanged += MainPage_SizeChanged;
+            MainPage_SizeChanged(null, null);
         }
 
         private void MainPage_SizeChanged(object sender, EventArgs e)

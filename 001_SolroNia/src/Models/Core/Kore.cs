@@ -6,7 +6,7 @@ using System.Net;
 
 namespace SolroNia.Models.Core
 {
-	public class Kore
+	public static class Kore
 	{
 		public static string url = "http://www.pricefinder.example/app/";
 		public static string urlLogs = "http://www.pricefinder.example/log/";
@@ -50,7 +50,7 @@ namespace SolroNia.Models.Core
 
 		public static int MinZoomLevel => SafeMinZoomLevel - 2;
 
-		public static int StringToInt(string s)
+		public static int StringToInt(this string s)
 		{
 			if (string.IsNullOrWhiteSpace(s)) return 0;
 			if (int.TryParse(s, out var r))
@@ -58,7 +58,7 @@ namespace SolroNia.Models.Core
 			return 0;
 		}
 
-		public static bool ContainsEmoji(string str)
+		public static bool ContainsEmoji(this string str)
 		{
 			if (string.IsNullOrWhiteSpace(str)) return false;
 

@@ -21,7 +21,7 @@ namespace SolroNia.Models.Core
 			return (value & (1 << bit)) != 0;
 		}
 
-		public static double Lerp(double a, double b, double x)
+		public static double Lerp(this double a, double b, double x)
 		{
 			return a * (1 - x) + b * x;
 		}

@@ -4,20 +4,16 @@ using System.Threading.Tasks;
 
 namespace SolroNia.Models.Core
 {
-	public class MyAnimation
+	public static class MyAnimation
 	{
 		public static uint FrameRate { get; } = 16;
-
-		readonly Action<double> callback;
-		readonly double start;
-		readonly double end;
 
 		public static void Animate(IAnimatable owner, string name, Action<double> callback, uint length = 250, Action finished = null)
 		{
 			Animate(owner, name, callback, 0, 1, length, null, finished, null);
 		}
 
-		public static void Animate(IAnimatable owner, string name, Action<double> callback, double start = 0, double end = 1, uint length = 250, Easing easing = null, Action finished = null, Func<bool> repeat = null)
+		public static void Animate(this IAnimatable owner, string name, Action<double> callback, double start = 0, double end = 1, uint length = 250, Easing easing = null, Action finished = null, Func<bool> repeat = null)
 		{
 			if (Display.UseAnimations)
 				new Animation(callback, start, end).Commit(owner, name, FrameRate, length, easing, (v, c) => Device.BeginInvokeOnMainThread(delegate { callback.Invoke(end); finished?.Invoke(); }), repeat);
@@ -52,22 +48,6 @@ namespace SolroNia.Models.Core
 		{
 			if (x >= min && x <= max)
 				callback.Invoke((x - min) / (max - min));
-		}
-
-		public MyAnimation(Action<double> callback, double start = 0, double end = 1)
-		{
-			this.callback = callback;
-			this.start = start;
-			this.end = end;
-		}
-
-		public void Commit(IAnimatable owner, string name, uint rate = 16, uint length = 250, Easing easing = null, Action finished = null, Func<bool> repeat = null)
-		{
-			Animate(owner, name, callback, start, end, length, easing, delegate
-			{
-				if (finished != null)
-					finished.Invoke();
-			}, null);
 		}
 	}
 }

@@ -7,7 +7,7 @@ namespace SolroNia.Models.Map
 {
     public static class Geolocator
     {
-        public static async Task<Location> GetCoordinatesFromAddressAsync(string address)
+        public static async Task<Xamarin.Essentials.Location> GetCoordinatesFromAddressAsync(string address)
         {
             try
             {

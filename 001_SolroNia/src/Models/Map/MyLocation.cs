@@ -20,7 +20,7 @@ namespace SolroNia.Models.Map
 
         public static async Task FindMyLocationAsync(bool withToast = true, bool forceSearch = false, bool moveMap = true)
         {
-            SolroNia.Models.Map.Location oldLocation = null;
+            SolroNia.Models.Location oldLocation = null;
 
             if (UserLocation != null)
             {

@@ -136,9 +136,6 @@ namespace SolroNia.Views.Core
 			else if (v is StreetView)
 				(v as StreetView).Close();
 
-			else if (v is FiltersPopup)
-				(v as FiltersPopup).Close();
-
 			else if (v is UpdatePrice)
 				(v as UpdatePrice).BtnClose_Clicked(null, null);
 		}

@@ -207,6 +207,26 @@ namespace SolroNia.Views.Popups
             }
         }
 
+        // One canvas per 15 bars; Canvas_PaintSurface finds its page by index in AbsGraph.
+        private void ShowData()
+        {
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                AbsGraph.Children.Clear();
+                var pages = (prices.Count + 14) / 15;
+                for (int i = 0; i < pages; i++)
+                {
+                    var canvas = new SKCanvasView();
+                    canvas.PaintSurface += Canvas_PaintSurface;
+                    AbsoluteLayout.SetLayoutBounds(canvas, new Rectangle(i * pieceWidth, 0, pieceWidth, 1));
+                    AbsoluteLayout.SetLayoutFlags(canvas, AbsoluteLayoutFlags.HeightProportional);
+                    AbsGraph.Children.Add(canvas);
+                }
+                AbsGraph.WidthRequest = prices.Count * (barWidth + barSpace);
+                ScrGraph.IsVisible = true;
+            });
+        }
+
         private void ResetDownloadFailed()
         {
             Device.BeginInvokeOnMainThread(() =>

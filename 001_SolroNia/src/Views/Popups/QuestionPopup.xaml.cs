@@ -11,7 +11,7 @@ namespace SolroNia.Views.Popups
 	{
 		Action<int> callback;
 
-        public QuestionPopup(string title, string caption, string buttonOne, string buttonTwo, string buttonThree, Action<int> callback)
+        public QuestionPopup(string title, string caption, string buttonOne, string buttonTwo = null, string buttonThree = null, Action<int> callback = null)
 		{
 			InitializeComponent();
 

@@ -1,0 +1,14 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace SolroNia.Views.Cells
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class LogbookHistoryCell : ContentView
+    {
+        public LogbookHistoryCell()
+        {
+            InitializeComponent();
+        }
+    }
+}
