@@ -14,7 +14,7 @@ using SolroNia.Models;
 using SolroNia.Models.Core;
 using SolroNia.Models.Map;
 using SolroNia.Views.Map;
-using SolroNia.Views.Map.MyMapGMS;
+using static SolroNia.Views.Map.MyMapGMS;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
@@ -60,6 +60,7 @@ namespace SolroNia.Droid
 			global::Xamarin.FormsMaps.Init(this, savedInstanceState);
 			Xamarin.Essentials.Platform.Init(this, savedInstanceState);
 			Plugin.CurrentActivity.CrossCurrentActivity.Current.Init(this, savedInstanceState);
+			MainPage.StartupUri = Intent.DataString;
 			App app = new App();
 
 			LoadApplication(app);

@@ -14,7 +14,7 @@ using SolroNia.Models;
 using SolroNia.Models.Core;
 using SolroNia.Models.Map;
 using SolroNia.Views.Map;
-using SolroNia.Views.Map.MyMapGMS;
+using static SolroNia.Views.Map.MyMapGMS;
 using Java.Util;
 using Xamarin.Forms;
 using Xamarin.Forms.Maps;
@@ -24,7 +24,8 @@ using Double = System.Double;
 using Math = System.Math;
 using View = Android.Views.View;
 
-[assembly: ExportRenderer(typeof(MyMap), typeof(SolroNia.Droid.MyMapRenderer))]
+[assembly: ExportRenderer(typeof(MyMapGMS), typeof(SolroNia.Droid.MyMapRenderer))]
+[assembly: Dependency(typeof(SolroNia.Droid.MyMapRenderer))]
 
 namespace SolroNia.Droid
 {
@@ -107,7 +108,7 @@ namespace SolroNia.Droid
 
         private void NativeMap_MapClick(object sender, GoogleMap.MapClickEventArgs e)
         {
-            MyMap.Current.DeselectCurrentPin();
+            MyMap.Current.DeselectCurrentPin(true);
         }
 
         public float GetZoomLevel()

@@ -55,23 +55,27 @@ namespace Xamarin.Forms
 
 		class Ticker : Internals.Ticker
 		{
-			public static long EnabledSince = -1;
+			public static bool On;
+			public static long Since, Off;
+			static int run;
 			protected override void EnableTimer()
 			{
-				EnabledSince = Looper.Now;
+				if (Looper.Now - Off > 100) Since = Looper.Now; // an animation that restarts at once runs on
+				On = true;
+				int r = ++run;
+				void Frame()
+				{
+					if (!On || r != run) return;
+					SendSignals();
+					Looper.MainLooper.Post(Frame, 16, true);
+				}
 				Looper.MainLooper.Post(Frame, 16, true);
 			}
-			protected override void DisableTimer() => EnabledSince = -1;
-			void Frame()
-			{
-				if (EnabledSince < 0) return;
-				SendSignals();
-				Looper.MainLooper.Post(Frame, 16, true);
-			}
+			protected override void DisableTimer() { On = false; Off = Looper.Now; }
 		}
 
-		// true while an animation has been running for less than maxMs
-		public static bool IsAnimating(int maxMs) => Ticker.EnabledSince >= 0 && Looper.Now - Ticker.EnabledSince < maxMs;
+		// how long animations have been running without a break (0: none running)
+		public static long AnimatingFor => Ticker.On ? Looper.Now - Ticker.Since : 0;
 
 		class AndroidPlatformServices : IPlatformServices
 		{

@@ -5,6 +5,8 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 
+[assembly: Xamarin.Forms.Dependency(typeof(SolroNia.Droid.Models.CustomDownloader))]
+
 namespace SolroNia.Droid.Models
 {
     public class CustomDownloader : Downloader, Downloader.IDownloaderControls

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using Android.Gms.Maps.Model;
 using SolroNia.Models.Map;
 
+[assembly: Xamarin.Forms.Dependency(typeof(SolroNia.Droid.Models.CustomMapPin_Droid))]
+
 namespace SolroNia.Droid.Models
 {
     public class CustomMapPin_Droid : CustomMapPin.ICustomMapPinControls

@@ -1,8 +1,10 @@
-using SolroNia.Models.Database;
+using static SolroNia.Models.Database;
 using SQLite;
 using System;
 using System.IO;
 using System.Threading.Tasks;
+
+[assembly: Xamarin.Forms.Dependency(typeof(SolroNia.Droid.Models.SQLite_Android))]
 
 namespace SolroNia.Droid.Models
 {

@@ -3,6 +3,8 @@ using Java.IO;
 using System;
 using System.Threading.Tasks;
 
+[assembly: Xamarin.Forms.Dependency(typeof(SolroNia.Droid.Models.Core.CustomMyFile))]
+
 namespace SolroNia.Droid.Models.Core
 {
     public class CustomMyFile : MyFile, MyFile.IFileControls

@@ -1,5 +1,7 @@
 using System.Text;
 
+[assembly: Xamarin.Forms.Dependency(typeof(SolroNia.Droid.Models.Core.DeviceId_Droid))]
+
 namespace SolroNia.Droid.Models.Core
 {
     public class DeviceId_Droid : SolroNia.Models.Core.DeviceId.IDeviceId

@@ -1,6 +1,8 @@
 using SolroNia.Models.Core;
 using Xamarin.Forms;
 
+[assembly: Xamarin.Forms.Dependency(typeof(SolroNia.Droid.Models.Core.Display_Droid))]
+
 namespace SolroNia.Droid.Models.Core
 {
     public class Display_Droid : Display.IDisplay
