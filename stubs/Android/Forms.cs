@@ -226,12 +226,23 @@ namespace Xamarin.Forms.Platform.Android
 		{
 			if (!(element is VisualElement ve)) return;
 			ve.IsPlatformEnabled = true;
+			if (ve is ScrollView sv) { ((IScrollViewController)sv).ScrollToRequested -= ScrollTo; ((IScrollViewController)sv).ScrollToRequested += ScrollTo; }
 			if (renderers.ContainsKey(ve)) return;
 			var t = Registrar.Registered.GetHandlerType(ve.GetType());
 			if (t == null || !typeof(IVisualElementRenderer).IsAssignableFrom(t)) return;
 			var r = (IVisualElementRenderer)(t.GetConstructor(new[] { typeof(Context) }) != null ? Activator.CreateInstance(t, Forms.Context) : Activator.CreateInstance(t));
 			renderers[ve] = r;
 			r.SetElement(ve);
+		}
+
+		// a scroll view's renderer: moves to the asked position within its content, then finishes the scroll
+		static void ScrollTo(object sender, ScrollToRequestedEventArgs e)
+		{
+			var sv = (ScrollView)sender;
+			var c = (IScrollViewController)sv;
+			var p = e.Mode == ScrollToMode.Element ? c.GetScrollPositionForElement((VisualElement)e.Element, e.Position) : new Point(e.ScrollX, e.ScrollY);
+			c.SetScrolledPosition(Math.Max(0, Math.Min(p.X, sv.ContentSize.Width - sv.Width)), Math.Max(0, Math.Min(p.Y, sv.ContentSize.Height - sv.Height)));
+			c.SendScrollFinished();
 		}
 
 		internal static void Show(Application app)

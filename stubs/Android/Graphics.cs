@@ -22,23 +22,25 @@ namespace Android.Graphics
 
 	public class Bitmap : IDisposable
 	{
-		public Bitmap(SKBitmap sk, string source, IEnumerable<string> texts = null)
+		public Bitmap(SKBitmap sk, string source, IEnumerable<string> texts = null, IEnumerable<int> colors = null)
 		{
 			Sk = sk; Source = source;
 			if (texts != null) Texts.AddRange(texts);
+			if (colors != null) TextColors.AddRange(colors);
 		}
 		public SKBitmap Sk { get; }
 		public string Source { get; }
 		public List<string> Texts { get; } = new List<string>();
+		public List<int> TextColors { get; } = new List<int>();
 		public int Width => Sk.Width;
 		public int Height => Sk.Height;
 
 		public sealed class Config { public static readonly Config Argb8888 = new Config(); }
 
-		public Bitmap Copy(Config config, bool isMutable) => new Bitmap(Sk.Copy(SKColorType.Rgba8888), Source, Texts);
+		public Bitmap Copy(Config config, bool isMutable) => new Bitmap(Sk.Copy(SKColorType.Rgba8888), Source, Texts, TextColors);
 
 		public static Bitmap CreateScaledBitmap(Bitmap src, int dstWidth, int dstHeight, bool filter) =>
-			new Bitmap(src.Sk.Resize(new SKImageInfo(dstWidth, dstHeight), filter ? SKFilterQuality.Medium : SKFilterQuality.None), src.Source, src.Texts);
+			new Bitmap(src.Sk.Resize(new SKImageInfo(dstWidth, dstHeight), filter ? SKFilterQuality.Medium : SKFilterQuality.None), src.Source, src.Texts, src.TextColors);
 
 		public void Dispose() => Sk.Dispose();
 	}
@@ -84,6 +86,7 @@ namespace Android.Graphics
 			sk.DrawText(text, x, y, paint.Sk);
 			sk.Flush();
 			bitmap.Texts.Add(text);
+			bitmap.TextColors.Add((int)paint.Color);
 		}
 
 		public void Dispose() => sk.Dispose();

@@ -98,7 +98,8 @@ static class Program
 	}
 
 	// until the app is still: no UI work for a while, none due soon, no request or thread running;
-	// no animation (one running on for 1.5 s is taken as endless), no timer (Task.Delay) pending (for 3 s at most)
+	// no animation (one running on for 1.5 s is taken as endless), no timer (Task.Delay) pending (for 3 s at most;
+	// 1 s while a toast is up, which waits only to be read)
 	static void Settle()
 	{
 		long start = Looper.Now;
@@ -107,7 +108,7 @@ static class Program
 			Thread.Sleep(20);
 			ThreadPool.GetMaxThreads(out int max, out _);
 			ThreadPool.GetAvailableThreads(out int avail, out _);
-			if (ui.IsIdle(400) && httpInFlight == 0 && max == avail && ThreadPool.PendingWorkItemCount == 0 && (Forms.AnimatingFor == 0 || Forms.AnimatingFor > 1500) && (Timer.ActiveCount == 0 || Looper.Now - start > 3000))
+			if (ui.IsIdle(400) && httpInFlight == 0 && max == avail && ThreadPool.PendingWorkItemCount == 0 && (Forms.AnimatingFor == 0 || Forms.AnimatingFor > 1500) && (Timer.ActiveCount == 0 || Looper.Now - start > (Toasting() ? 1000 : 3000)))
 			{
 				GC.Collect(); // brings failed tasks nobody awaited to light (UnobservedTaskException)
 				GC.WaitForPendingFinalizers();
@@ -115,6 +116,13 @@ static class Program
 			}
 		}
 		Console.Error.WriteLine("device: the app is still busy");
+	}
+
+	// a toast fully shown on the page (read while the UI thread is idle)
+	static bool Toasting()
+	{
+		try { return ((Xamarin.Forms.Application.Current?.MainPage as NavigationPage)?.CurrentPage as ContentPage)?.Content is IElementController c0 && c0.LogicalChildren.Any(c => c.GetType().Name == "Toast" && ((VisualElement)c).Opacity >= 1); }
+		catch (Exception) { return false; }
 	}
 
 	// counts the HttpClient requests in flight
@@ -183,6 +191,10 @@ static class Program
 				var gm = MapNode(nodes).Map;
 				gm.DragMarker(gm.AllMarkers.FirstOrDefault(m => m.Draggable) ?? throw new Fail("no draggable marker"), new LatLng(dp[0], dp[1]));
 				break;
+			case "scroll":
+				var sc = (ScrollView)(Enumerable.Reverse(nodes).FirstOrDefault(n => n.E is ScrollView && n.R.Contains(Platform.Screen.Center)) ?? throw new Fail("nothing to scroll")).E;
+				((IScrollViewController)sc).SetScrolledPosition(sc.ScrollX, Math.Max(0, Math.Min(sc.ScrollY + Nums(rest, 1)[0], sc.ContentSize.Height - sc.Height)));
+				break;
 			case "gps":
 				var g = Nums(rest, 2);
 				Xamarin.Essentials.Geolocation.DeviceFix = new Xamarin.Essentials.Location(g[0], g[1]);
@@ -194,7 +206,7 @@ static class Program
 				using (var png = img.Encode(SKEncodedImageFormat.Png, 100)) File.WriteAllBytes(a[1], png.ToArray());
 				break;
 			default:
-				throw new Fail("unknown command " + cmd + " (show, tap, type, back, map, maptap, marker, drag, gps, save, wait, quit)");
+				throw new Fail("unknown command " + cmd + " (show, tap, type, back, scroll, map, maptap, marker, drag, gps, save, wait, quit)");
 		}
 	}
 
@@ -274,12 +286,15 @@ static class Program
 				n.Text = (im.Source as FileImageSource)?.File ?? im.Source?.GetType().Name;
 				if (n.Text != null) n.Line = "image " + n.Text;
 				break;
+			case WebView wv:
+				n.Line = "web " + ((wv.Source as UrlWebViewSource)?.Url ?? "");
+				break;
 			case SkiaSharp.Views.Forms.SKCanvasView cv:
 				n.Line = "canvas " + nodes.Count(x => x.E is SkiaSharp.Views.Forms.SKCanvasView) + " " + ve.Width + "x" + ve.Height;
 				break;
 			case Xamarin.Forms.Maps.Map mp:
 				n.Map = ((Platform.GetRenderer(mp) as Xamarin.Forms.Maps.Android.MapRenderer)?.Control)?.Map;
-				if (n.Map != null) n.Line = FormattableString.Invariant($"map {n.Map.CameraPosition.Target.Latitude:0.#####},{n.Map.CameraPosition.Target.Longitude:0.#####} zoom {n.Map.CameraPosition.Zoom:0.##}");
+				if (n.Map != null) n.Line = FormattableString.Invariant($"map {n.Map.CameraPosition.Target.Latitude:0.#####},{n.Map.CameraPosition.Target.Longitude:0.#####} zoom {n.Map.CameraPosition.Zoom:0.##}{(n.Map.MapType == GoogleMap.MapTypeHybrid ? " hybrid" : "")}");
 				break;
 			default:
 				if (name == "PopupView") { inPopupView = true; n.Line = "popup " + (e.Descendants().OfType<Frame>().FirstOrDefault()?.Content?.GetType().Name ?? name); }
@@ -290,7 +305,7 @@ static class Program
 		nodes.Add(n);
 		if (n.Map != null)
 			foreach (var m in Markers(n.Map))
-				nodes.Add(new Node { E = e, R = rect, Parent = n, Depth = n.Depth + 1, Line = FormattableString.Invariant($"marker {m.Tag} {m.Position.Latitude:0.#####},{m.Position.Longitude:0.#####} {Q(MarkerText(m))} icon={m.Icon?.Bitmap.Source}{(m.Draggable ? " draggable" : "")}") });
+				nodes.Add(new Node { E = e, R = rect, Parent = n, Depth = n.Depth + 1, Line = FormattableString.Invariant($"marker {m.Tag} {m.Position.Latitude:0.#####},{m.Position.Longitude:0.#####} {Q(MarkerText(m))}{(m.Icon?.Bitmap.TextColors.Contains((int)Android.Graphics.Color.Red) == true ? " red" : "")} icon={m.Icon?.Bitmap.Source}{(m.Draggable ? " draggable" : "")}") });
 		if (e is ScrollView || e is ItemsView || e is ListView || e is Layout lc && lc.IsClippedToBounds) clip = rect;
 		var origin2 = e is ScrollView sv ? new Point(at.X - sv.ScrollX, at.Y - sv.ScrollY) : at;
 		if (e is ListView lv)

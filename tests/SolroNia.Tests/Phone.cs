@@ -16,11 +16,11 @@ namespace SolroNia.Tests
 		readonly Process proc;
 		readonly StringBuilder log = new StringBuilder();
 
-		public Server(string data = null)
+		public Server(string data = null, string args = "")
 		{
 			Data = data ?? Phone.NewFolder();
 			var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); Port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-			proc = Phone.Start("PriceServer", $"--port {Port} --data \"{Data}\"", null);
+			proc = Phone.Start("PriceServer", $"--port {Port} --data \"{Data}\" {args}", null);
 			proc.OutputDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
 			proc.BeginOutputReadLine();
 			for (int i = 0; i < 100; i++)

@@ -226,7 +226,7 @@ namespace SolroNia.Views {
                             if(i>=0) {
                                 FuelType.selected=FuelType.GetTypeFromName((o as ListPopup.ListItem).Name).id;
                                 //Only update if its different from the last time
-                                if(Preferences.Get("fuelType",0)!=FuelType.selected) {
+                                if(Preferences.Get("fuelType",1)!=FuelType.selected) {
                                     Preferences.Set("fuelType",FuelType.selected);
                                     LblFuelType.Text=(o as ListPopup.ListItem).Name;
                                     UpdatePrices();

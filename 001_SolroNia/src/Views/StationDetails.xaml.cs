@@ -54,7 +54,7 @@ namespace SolroNia.Views
                 GrdFlags.Children.Add(icons[i]);
             }
 
-            for (int i = 0; i < FuelType.maxID; i++)
+            for (int i = 0; i < FuelType.listInOrder.Count; i++)
             {
                 StationDetailsPriceCell cell = new StationDetailsPriceCell();
                 if (i == 0 || i == 3 || i == 7)

@@ -37,7 +37,7 @@ namespace SolroNia.Views.Core
 			InitializeComponent();
 		}
 
-		public static readonly BindableProperty TextProperty = BindableProperty.Create(nameof(Text), typeof(string), typeof(MyEntry), null, BindingMode.TwoWay,
+		public static readonly BindableProperty TextProperty = BindableProperty.Create(nameof(Text), typeof(string), typeof(MyEntry), "", BindingMode.TwoWay,
 			propertyChanged: (b, o, n) => (b as MyEntry).EntText.Text = (string)n);
 
 		public string Text
