@@ -40,6 +40,8 @@ namespace SolroNia.Tests
 			foreach (string s in new[] { "\"E85\"", "image flag_24hour0.png", "image flag_atm0.png", "image flag_toilet0.png", "\"Report\"" })
 				Assert.Contains(s, screen);
 			Assert.DoesNotContain("flag_shower0.png", screen);
+			phone.Do("tap flag_atm0.png");
+			Assert.Contains("\"Has ATM\"", phone.Show());
 			phone.Do("tap back_white.png");
 			Assert.DoesNotContain("Navigate", phone.Show());
 		}
@@ -141,6 +143,7 @@ namespace SolroNia.Tests
 			phone.Do("type #0 closed down");
 			phone.Do("tap OK");
 			Assert.Contains("deletestation.php station=1001 reason=closed down", server.Log);
+			Assert.Contains("\"Report sent. Thank you!\"", phone.Show());
 		}
 
 		[Fact]

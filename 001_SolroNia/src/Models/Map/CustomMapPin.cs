@@ -130,7 +130,7 @@ namespace SolroNia.Models.Map
 
                if (bouncing)
                {
-                   StartBounce();
+                   if (!this.AnimationIsRunning("Bounce")) StartBounce();
                }
                else
                {
