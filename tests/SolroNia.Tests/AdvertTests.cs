@@ -46,7 +46,7 @@ namespace SolroNia.Tests
 			phone.Do("tap Remove Adverts");
 			Assert.Contains("Permanently remove all ads", phone.Show());
 			phone.Do("tap Buy now");
-			Assert.DoesNotContain("Thanks for purchasing", phone.Output);
+			Assert.Contains("label \"Purchase cancelled.\"", phone.Show());
 			AssertNoPurchase(phone);
 			phone.Do("tap Remove Adverts");
 			phone.Do("tap Check for existing purchase");
