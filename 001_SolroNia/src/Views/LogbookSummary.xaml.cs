@@ -259,16 +259,9 @@ namespace SolroNia.Views {
 
         // One canvas per graphPieceWidth of graph; the paint handlers find their piece by index.
         void AddGraphPieces(AbsoluteLayout graph, ScrollView scroll, EventHandler<SKPaintSurfaceEventArgs> paint) {
-            graph.Children.Clear();
             var points = (Logbook.Current.CurrentCarVM?.history.Count ?? 0) - 1;
             var pieces = (int)Math.Ceiling(points * 30d / graphPieceWidth);
-            for (int i = 0; i < pieces; i++) {
-                var canvas = new SKCanvasView();
-                canvas.PaintSurface += paint;
-                AbsoluteLayout.SetLayoutBounds(canvas, new Rectangle(i * graphPieceWidth, 0, graphPieceWidth, 1));
-                AbsoluteLayout.SetLayoutFlags(canvas, AbsoluteLayoutFlags.HeightProportional);
-                graph.Children.Add(canvas);
-            }
+            graph.AddCanvasPages(pieces, graphPieceWidth, paint);
             graph.WidthRequest = pieces * graphPieceWidth;
             scroll.IsVisible = pieces > 0;
         }

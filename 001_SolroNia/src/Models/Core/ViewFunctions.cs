@@ -8,12 +8,30 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using SkiaSharp.Views.Forms;
 using Xamarin.Forms;
 
 namespace SolroNia.Models.Core
 {
     public static class ViewFunctions
     {
+        /// <summary>
+        /// Replaces the graph's children with one canvas page per width, side by side; each paint
+        /// handler finds its page by its index in the graph.
+        /// </summary>
+        public static void AddCanvasPages(this AbsoluteLayout graph, int pages, double width, EventHandler<SKPaintSurfaceEventArgs> paint)
+        {
+            graph.Children.Clear();
+            for (int i = 0; i < pages; i++)
+            {
+                var canvas = new SKCanvasView();
+                canvas.PaintSurface += paint;
+                AbsoluteLayout.SetLayoutBounds(canvas, new Rectangle(i * width, 0, width, 1));
+                AbsoluteLayout.SetLayoutFlags(canvas, AbsoluteLayoutFlags.HeightProportional);
+                graph.Children.Add(canvas);
+            }
+        }
+
         /// <summary>
         /// Only Grid and StackLayout parents are handled; under any other parent the view stays
         /// attached.

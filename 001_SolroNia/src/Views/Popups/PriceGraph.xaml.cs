@@ -212,16 +212,7 @@ namespace SolroNia.Views.Popups
         {
             Device.BeginInvokeOnMainThread(() =>
             {
-                AbsGraph.Children.Clear();
-                var pages = (prices.Count + 14) / 15;
-                for (int i = 0; i < pages; i++)
-                {
-                    var canvas = new SKCanvasView();
-                    canvas.PaintSurface += Canvas_PaintSurface;
-                    AbsoluteLayout.SetLayoutBounds(canvas, new Rectangle(i * pieceWidth, 0, pieceWidth, 1));
-                    AbsoluteLayout.SetLayoutFlags(canvas, AbsoluteLayoutFlags.HeightProportional);
-                    AbsGraph.Children.Add(canvas);
-                }
+                AbsGraph.AddCanvasPages((prices.Count + 14) / 15, pieceWidth, Canvas_PaintSurface);
                 AbsGraph.WidthRequest = prices.Count * (barWidth + barSpace);
                 ScrGraph.IsVisible = true;
             });
