@@ -129,6 +129,8 @@ namespace SolroNia.Tests
 			Assert.Equal("", vm.AverageDistance);
 			Assert.Equal("", vm.DistanceMin);
 			Assert.Equal("", vm.DistanceMax);
+			Assert.Equal("", vm.AverageLitres);
+			Assert.Equal("", vm.AverageCost);
 			Assert.Equal("0 km", vm.TotalDistance);
 		}
 	}

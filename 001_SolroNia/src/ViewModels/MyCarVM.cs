@@ -88,12 +88,13 @@ namespace SolroNia.ViewModels
 
         /// <summary>
         /// Sums every entry's litres and divides by the number of gaps, n - 1, as AverageDistance
-        /// does. Litres of 40, 35 and 30 give 105 / 2 = "52.5 L".
+        /// does. Litres of 40, 35 and 30 give 105 / 2 = "52.5 L". A single entry has no gap, so
+        /// it gives empty text here and in AverageCost.
         /// </summary>
         public string AverageLitres {
             get
             {
-                if (history == null || history.Count == 0)
+                if (history == null || history.Count < 2)
                     return "";
 
                 double total = GetTotalLitres();
@@ -104,7 +105,7 @@ namespace SolroNia.ViewModels
         public string AverageCost {
             get
             {
-                if (history == null || history.Count == 0)
+                if (history == null || history.Count < 2)
                     return "";
 
                 double total = GetTotalCost();
