@@ -97,6 +97,8 @@ namespace SolroNia.Droid
 
         private void NativeMap_MarkerClick(object sender, GoogleMap.MarkerClickEventArgs e)
         {
+            if (e.Marker.Tag == null)
+                return;
             var markerId = ((int)e.Marker.Tag);
             var customMapPin = MyMap.Current.GetCustomMapPin(markerId);
             if (customMapPin == null)

@@ -78,7 +78,7 @@ class PriceService
 	{
 		var p = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 		foreach (var q in ctx.Request.Query) p[q.Key] = q.Value.ToString();
-		if (HttpMethods.IsPost(ctx.Request.Method)) // form body parsed by hand: the app sends "application/x-www-form-urlencoded charset=utf-8"
+		if (HttpMethods.IsPost(ctx.Request.Method)) // form body (application/x-www-form-urlencoded) parsed by hand
 			foreach (var kv in (await new StreamReader(ctx.Request.Body, Encoding.UTF8).ReadToEndAsync()).Split('&', StringSplitOptions.RemoveEmptyEntries))
 			{
 				int i = kv.IndexOf('=');
@@ -106,7 +106,7 @@ class PriceService
 	{
 		string S(string k) => p.TryGetValue(k, out var v) ? v : "";
 		int I(string k) => int.TryParse(S(k), NumberStyles.Integer, Inv, out var v) ? v : 0;
-		double D(string k) => double.TryParse(S(k).Replace(',', '.'), NumberStyles.Float, Inv, out var v) ? v : double.NaN; // the app prints doubles in the device culture
+		double D(string k) => double.TryParse(S(k), NumberStyles.Float, Inv, out var v) ? v : double.NaN;
 		bool banned = s.banned.Contains(S("device"));
 		if (path.StartsWith("/log/") && path.EndsWith(".csv"))
 			return s.logs.TryGetValue(path[5..^4], out var lg) ? new Reply(lg.data, 200, "text/csv; charset=utf-8") : new Reply("not found", 404);

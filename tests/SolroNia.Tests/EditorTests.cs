@@ -72,10 +72,10 @@ namespace SolroNia.Tests
 			string editor = phone.Show();
 			foreach (string s in new[] { "New Site", "text=\"Other\"", "text=\"Petrol Station Perth\"", "text=\"210 Adelaide Terrace\"", "text=\"Perth\"", "text=\"WA\"", "text=\"6000\"", "marker -1000000 -31.9586,115.8722" })
 				Assert.Contains(s, editor);
-			phone.Do("type #1 Joes Fuel");
+			phone.Do("type #1 Joes Fuel & Gas #2");
 			phone.Do("tap Save");
-			Assert.Contains("addstation.php id=0 brand=100 name=Joes Fuel", server.Log);
-			Assert.Contains("label \"Joes Fuel\"", phone.Show());
+			Assert.Contains("addstation.php id=0 brand=100 name=Joes Fuel & Gas #2 phone= street=210 Adelaide Terrace", server.Log);
+			Assert.Contains("label \"Joes Fuel & Gas #2\"", phone.Show());
 			phone.Do("map -31.9586 115.8722 15");
 			Assert.Contains("marker 3003 -31.9586,115.8722", phone.Show());
 		}
@@ -124,6 +124,7 @@ namespace SolroNia.Tests
 			phone.Do("type #2 0899998888");
 			phone.Do("tap Move Map Pin");
 			Assert.Contains("draggable", phone.Show());
+			phone.Do("marker Move pin");
 			phone.Do("drag -31.98 115.857");
 			phone.Do("tap Save");
 			Assert.Contains("Unable to Save", phone.Show());

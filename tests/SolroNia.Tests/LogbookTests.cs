@@ -14,12 +14,12 @@ namespace SolroNia.Tests
 	public class LogbookTests
 	{
 		// a user past the welcome, on the logbook; with a new car of that name unless null
-		static Phone Open(Server server, string car, string data = null)
+		static Phone Open(Server server, string car, string data = null, string lang = null)
 		{
 			data ??= Phone.NewFolder();
 			Directory.CreateDirectory(Path.Combine(data, "shared_prefs"));
 			File.WriteAllText(Path.Combine(data, "shared_prefs", "essentials.xml"), "<map><boolean name=\"shouldShowWelcome\" value=\"false\"/></map>");
-			var phone = new Phone(server, data);
+			var phone = new Phone(server, data, "", lang);
 			phone.Do("tap Logbook");
 			if (car != null)
 				foreach (var c in new[] { "tap Change", "tap New Car", "type #0 " + car, "tap OK" }) phone.Do(c);
@@ -142,14 +142,20 @@ namespace SolroNia.Tests
 			Assert.Contains(line, await http.GetStringAsync($"http://127.0.0.1:{server.Port}/log/{code}.csv"));
 		}
 
+		// an exported logbook with one fill, saved on the service; its transfer code
+		static async Task<string> Exported(Server server, string fill)
+		{
+			using var http = new HttpClient();
+			var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["name"] = "Ute",
+				["data"] = "Ute\nDate,Odometer,Brand,Store Location,Fuel Type,Litres,Is Full Tank,Cents Per Litre,Discount (c/l),Total Cost,Economy\n" + fill + "\n" });
+			return Regex.Match(await (await http.PostAsync($"http://127.0.0.1:{server.Port}/app/savelog.php", form)).Content.ReadAsStringAsync(), @"\d{10}").Value;
+		}
+
 		[Fact]
 		public async Task ImportRefusesShortCodesAndMakesANewCarFromAValidOne()
 		{
 			using var server = new Server();
-			using var http = new HttpClient();
-			var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["name"] = "Ute",
-				["data"] = "Ute\nDate,Odometer,Brand,Store Location,Fuel Type,Litres,Is Full Tank,Cents Per Litre,Discount (c/l),Total Cost,Economy\n16/12/2025,10000,Apex,Perth,Diesel,40.0,Yes,180.0,0,$72.00,\n" });
-			string code = Regex.Match(await (await http.PostAsync($"http://127.0.0.1:{server.Port}/app/savelog.php", form)).Content.ReadAsStringAsync(), @"\d{10}").Value;
+			string code = await Exported(server, "16/12/2025,10000,Apex,Perth,Diesel,40.0,Yes,180.0,0,$72.00,");
 			using var phone = Open(server, "Ute");
 			foreach (var c in new[] { "tap Change", "tap Import", "type #0 12345", "tap OK" }) phone.Do(c);
 			Assert.Contains("label \"Incorrect Code\"", Popup(phone.Show()));
@@ -161,6 +167,17 @@ namespace SolroNia.Tests
 			phone.Do("tap History");
 			string s = phone.Show();
 			foreach (var t in new[] { "Apex - Perth", "16 Dec 2025", "Diesel", "$72.00" }) Assert.Contains("label \"" + t + "\"", s);
+		}
+
+		[Fact]
+		public async Task ImportReadsTheDotDecimalsOnACommaDevice()
+		{
+			using var server = new Server();
+			string code = await Exported(server, "16/12/2025,10000,Apex,Perth,Diesel,40.5,Yes,180.0,0,$72.90,");
+			using var phone = Open(server, "Ute", null, "de_DE.UTF-8");
+			foreach (var c in new[] { "tap Change", "tap Import", "type #0 " + code, "tap OK", "tap History" }) phone.Do(c);
+			string s = phone.Show();
+			foreach (var t in new[] { "40,5 L", "$72,90" }) Assert.Contains("label \"" + t + "\"", s);
 		}
 	}
 }

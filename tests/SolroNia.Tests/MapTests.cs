@@ -20,7 +20,7 @@ namespace SolroNia.Tests
 			using var phone = Start(server);
 			phone.Do("tap Zoom in to show stations!");
 			string screen = phone.Show();
-			Assert.Contains(" zoom 11\n", screen);
+			Assert.Contains(" zoom 10\n", screen);
 			Assert.DoesNotContain("Zoom in to show stations!", screen);
 			phone.Do("map -31.95 115.86 12");
 			Assert.Contains("marker 1001", phone.Show());
@@ -129,7 +129,7 @@ namespace SolroNia.Tests
 			}
 			using var again = new Phone(server, data, "--uri solronia://site/1003");
 			string screen = again.Show();
-			Assert.Contains("map -31.948,115.827 zoom 11 hybrid", screen);
+			Assert.Contains("map -31.948,115.827 zoom 10 hybrid", screen);
 			Assert.Contains("popup StationPopup", screen);
 			Assert.Contains("Coastal Subiaco", screen);
 		}

@@ -88,6 +88,7 @@ namespace SolroNia.Tests
 			s.postcode = 800;
 			Assert.Equal("WA ", s.getStatePostcode);
 			Assert.Equal("Petrol Station Subiaco", s.getTitle);
+			Assert.Equal("Petrol Station Perth", new Site { brand = 100, city = "Perth" }.getTitle);
 		}
 
 		[Fact]

@@ -70,11 +70,14 @@ namespace SolroNia.Tests
 			return p;
 		}
 
-		/// <summary>Starts the device on a data folder (new if null) with the service behind the proxy setting.</summary>
-		public Phone(Server server, string data = null, string args = "")
+		/// <summary>Starts the device on a data folder (new if null) with the service behind the proxy setting, in the language given (LANG).</summary>
+		public Phone(Server server, string data = null, string args = "", string lang = null) : this(server?.Port ?? 9, data, args, lang) { }
+
+		public Phone(int port, string data, string args = "", string lang = null)
 		{
 			Data = data ?? NewFolder();
-			var env = new Dictionary<string, string> { ["http_proxy"] = "http://127.0.0.1:" + (server?.Port ?? 9) };
+			var env = new Dictionary<string, string> { ["http_proxy"] = "http://127.0.0.1:" + port };
+			if (lang != null) env["LANG"] = lang;
 			proc = Start("Device", $"--data \"{Data}\" {args}", env);
 			Do("wait 1500");
 		}

@@ -86,7 +86,8 @@ namespace SolroNia.Models {
                         Database.siteDB.Commit();
                         return;
                     }
-                    XDocument xml = XDocument.Parse(result);
+                    XDocument xml;
+                    try { xml = XDocument.Parse(result); } catch(Exception) { Database.siteDB.Commit(); return; }
                     foreach(XElement station in xml.Descendants("st")) {
                         try {
                             Site s = Database.GetSiteFromID(int.Parse(station.Attribute("id").Value));
@@ -183,7 +184,7 @@ namespace SolroNia.Models {
                 if(pricingStations.Count>0) {
                     minLat-=0.00001; maxLat+=0.00001; minLng-=0.00001; maxLng+=0.00001;//Adding a slight padding of 1 metre so the edges aren't on the rectangle. That would potentially cause issues as it creates an invalid set.
                     int fuel = FuelType.selected;
-                    String result = await Get(Kore.url+"getprices2.php?ver="+Kore.Ver+"&fuel="+fuel.ToString()+"&minLat="+minLat.ToString()+"&maxLat="+maxLat.ToString()+"&minLng="+minLng.ToString()+"&maxLng="+maxLng.ToString()+"&device="+Xamarin.Essentials.Preferences.Get("Device_Id", ""));
+                    String result = await Get(Kore.url+"getprices2.php?ver="+Kore.Ver+"&fuel="+fuel.ToString()+"&minLat="+minLat.ToString(Kore.cultureInfo)+"&maxLat="+maxLat.ToString(Kore.cultureInfo)+"&minLng="+minLng.ToString(Kore.cultureInfo)+"&maxLng="+maxLng.ToString(Kore.cultureInfo)+"&device="+Xamarin.Essentials.Preferences.Get("Device_Id", ""));
                     if(result!=null&&result.Length>14&&fuel==FuelType.selected&&result.StartsWith("<data>")&&result.EndsWith("</data>")) {
                         needsRefresh = true;
                         int nextPriceTime = Time.UtcNow()+300;
@@ -252,7 +253,7 @@ namespace SolroNia.Models {
             if(stations.Count>0) {
                 for(int si = 0; si < stations.Count; si++) {
                     int stationID = stations[si].id<=-1000000?0:Math.Abs(stations[si].id);//Need to handle special stations here. If station id is -1,000,000 then the webservice will treat this as a new station and will save it.
-                    string result = await Get(Kore.url+"addstation.php?ver="+Kore.Ver+"&id="+stationID.ToString()+"&brand="+stations[si].brand.ToString()+"&name="+stations[si].name+"&phone="+Kore.HtmlEncode(stations[si].phone)+"&street="+Kore.HtmlEncode(stations[si].address)+"&suburb="+Kore.HtmlEncode(stations[si].city)+"&state="+stations[si].state.ToString()+"&pcode="+stations[si].postcode.ToString()+"&lat="+((float)stations[si].lat).ToString()+"&lng="+((float)stations[si].lng).ToString()+"&flags="+stations[si].flags.ToString()+"&device="+Xamarin.Essentials.Preferences.Get("Device_Id", ""));
+                    string result = await Get(Kore.url+"addstation.php?ver="+Kore.Ver+"&id="+stationID.ToString()+"&brand="+stations[si].brand.ToString()+"&name="+Kore.HtmlEncode(stations[si].name)+"&phone="+Kore.HtmlEncode(stations[si].phone)+"&street="+Kore.HtmlEncode(stations[si].address)+"&suburb="+Kore.HtmlEncode(stations[si].city)+"&state="+stations[si].state.ToString()+"&pcode="+stations[si].postcode.ToString()+"&lat="+((float)stations[si].lat).ToString(Kore.cultureInfo)+"&lng="+((float)stations[si].lng).ToString(Kore.cultureInfo)+"&flags="+stations[si].flags.ToString()+"&device="+Xamarin.Essentials.Preferences.Get("Device_Id", ""));
                     if(result!=null&&result.Length>0) {
                         if(result.StartsWith("saved:")) {
                             int newID = Kore.StringToInt(result.Substring(6));
@@ -280,7 +281,7 @@ namespace SolroNia.Models {
                     List<Price> prices = Database.GetPricesToUpload(i);
                     if(prices.Count>0) {
                         int day = Time.GetDayFromTimeUTC(prices[0].time);
-                        string call = Kore.url+"setprices.php?ver="+Kore.Ver+"&station="+prices[0].station.ToString()+"&lat="+s.lat.ToString()+"&lng="+s.lng.ToString()+"&day="+day.ToString()+"&time="+prices[0].time.ToString()+"&device="+Xamarin.Essentials.Preferences.Get("Device_Id", "")+"&prices=";
+                        string call = Kore.url+"setprices.php?ver="+Kore.Ver+"&station="+prices[0].station.ToString()+"&lat="+s.lat.ToString(Kore.cultureInfo)+"&lng="+s.lng.ToString(Kore.cultureInfo)+"&day="+day.ToString()+"&time="+prices[0].time.ToString()+"&device="+Xamarin.Essentials.Preferences.Get("Device_Id", "")+"&prices=";
                         foreach(Price p in prices) {
                             call = call+p.fuel.ToString()+":"+p.price.ToString()+",";
                         }

@@ -273,7 +273,7 @@ namespace SolroNia.Models
             {
                 // Brand 100 uses the stored name if it has more than one character, otherwise a
                 // generic title with the city.
-                if (brand == 100) { if (name.Length > 1) return name; else return "Petrol Station " + city; }
+                if (brand == 100) { if (name.StrLength() > 1) return name; else return "Petrol Station " + city; }
                 // For every other brand this getter also overwrites name with the brand name plus
                 // city, so reading the title changes the stored name.
                 name = FuelBrand.Get(brand).name + " " + city; return name;

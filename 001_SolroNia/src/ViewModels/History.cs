@@ -54,6 +54,7 @@ public class History : System.ComponentModel.INotifyPropertyChanged
             set
             {
                 _brand = value;
+                NotifyPropertyChanged("getIconSource");
                 NotifyPropertyChanged("getBrand");
                 NotifyPropertyChanged("getBrandWithLocation");
             }
@@ -204,6 +205,7 @@ public class History : System.ComponentModel.INotifyPropertyChanged
             set {
                 _discount = value;
                 NotifyPropertyChanged("getDiscount");
+                NotifyPropertyChanged("getCentsPerLitre");
                 NotifyPropertyChanged("getDiscountWithoutZero");
                 NotifyPropertyChanged("getIsDiscounted");
             }
@@ -355,7 +357,7 @@ public class History : System.ComponentModel.INotifyPropertyChanged
             get { return _l100; }
             set { _l100 = value;
                 NotifyPropertyChanged("getShowEconomy");
-                NotifyPropertyChanged("getL100");
+                NotifyPropertyChanged("getKML");
             }
         }
 
@@ -365,7 +367,7 @@ public class History : System.ComponentModel.INotifyPropertyChanged
             get { return _kmDollar; }
             set { _kmDollar = value;
                 NotifyPropertyChanged("getShowEconomy");
-                NotifyPropertyChanged("getKmDollar");
+                NotifyPropertyChanged("getKML");
             }
         }
 
@@ -375,7 +377,7 @@ public class History : System.ComponentModel.INotifyPropertyChanged
             get { return _dollar100; }
             set { _dollar100 = value;
                 NotifyPropertyChanged("getShowEconomy");
-                NotifyPropertyChanged("getDollar100");
+                NotifyPropertyChanged("getKML");
             }
         }
 

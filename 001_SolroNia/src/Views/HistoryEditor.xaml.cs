@@ -57,7 +57,7 @@ namespace SolroNia.Views
 			if (Logbook.Current != null)
 				if (Logbook.Current.CurrentCarVM != null)
 					if (Logbook.Current.CurrentCarVM.history != null)
-						if (Logbook.Current.CurrentCarVM.history.Count > 1)
+						if (Logbook.Current.CurrentCarVM.history.Count > 0)
 							EntOdometer.Placeholder = "Last Odo: " + Logbook.Current.CurrentCarVM.history[0].odometer;
 
 
@@ -151,6 +151,7 @@ namespace SolroNia.Views
 
 					this.BindingContext = null;
 
+					MainPage.Current.SizeChanged -= Current_SizeChanged;
 					MainPage.Current?.RemoveView (this);
 				},
 				null);
@@ -415,6 +416,7 @@ namespace SolroNia.Views
 								}
 							}
 						), -1);
+						refreshDate = false;
 					}
 
 					added = true;
@@ -441,6 +443,7 @@ namespace SolroNia.Views
 							}
 						}
 					), -1);
+					refreshDate = false;
 				}
 			}
 

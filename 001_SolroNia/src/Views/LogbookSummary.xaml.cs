@@ -184,7 +184,7 @@ namespace SolroNia.Views {
                         car.name = data[0].Trim().Replace(",", "");
                         int a = 2;
                         while (Database.DoesCarExist(car.name)) {
-                            car.name = data[0].Trim() + $" ({a})";
+                            car.name = data[0].Trim().Replace(",", "") + $" ({a})";
                             a++;
                         }
                         Database.SaveNewCar(car);
@@ -197,15 +197,15 @@ namespace SolroNia.Views {
                                     var h = new ViewModels.History();
                                     h.car_id = car.id;
                                     h.time = int.Parse(his[0].Substring(6) + his[0].Substring(3, 2) + his[0].Substring(0, 2));
-                                    if (double.TryParse(his[1], out double _odo)) h.odometer = _odo; else h.odometer = 0;
+                                    if (double.TryParse(his[1], System.Globalization.NumberStyles.Float, enUSCulture, out double _odo)) h.odometer = _odo; else h.odometer = 0;
                                     h.brand = FuelBrand.GetBrandFromName(his[2]).id;
                                     h.location = his[3];
                                     h.fuel = FuelType.GetTypeFromName(his[4]).id;
-                                    if (double.TryParse(his[5], out double _lt)) h.litres = _lt; else h.litres = double.Parse(his[5], enUSCulture);
+                                    if (double.TryParse(his[5], System.Globalization.NumberStyles.Float, enUSCulture, out double _lt)) h.litres = _lt; else h.litres = double.Parse(his[5], enUSCulture);
                                     h.full = his[6] == "Yes";
-                                    if (double.TryParse(his[7], out double _cpl)) h.cpl = _cpl; else h.cpl = double.Parse(his[7], enUSCulture);
+                                    if (double.TryParse(his[7], System.Globalization.NumberStyles.Float, enUSCulture, out double _cpl)) h.cpl = _cpl; else h.cpl = double.Parse(his[7], enUSCulture);
                                     if (int.TryParse(his[8], out int _dis)) h.discount = _dis; else h.discount = 0;
-                                    if (double.TryParse(his[9].Substring(1), out double _cost)) h.cost = _cost; else h.cost = double.Parse(his[9].Substring(1), enUSCulture);
+                                    if (double.TryParse(his[9].Substring(1), System.Globalization.NumberStyles.Float, enUSCulture, out double _cost)) h.cost = _cost; else h.cost = double.Parse(his[9].Substring(1), enUSCulture);
                                     Database.SaveHistory(h);
                                 } catch (Exception) { }
                             }
@@ -405,6 +405,7 @@ namespace SolroNia.Views {
                 gradient.Shader = SKShader.CreateLinearGradient(new SKPoint(0,25), new SKPoint(0, e.Info.Height-25), new SKColor[] { new SKColor(255, 0, 0, 50), new SKColor(75, 165, 63, 50) }, new float[] { 0, 0.7f }, SKShaderTileMode.Clamp);
                 canvas.DrawPath(path, gradient);
                 canvas.DrawPath(path, stroke);
+                path.Dispose();
 
             } catch (Exception) { canvas.Clear(); ScrollGraphEconomy.IsVisible = false; }
 

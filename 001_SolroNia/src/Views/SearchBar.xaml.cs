@@ -214,6 +214,7 @@ namespace SolroNia.Views {
             });
             //Remove the background tap
             GestureRecognizers.Remove(backgroundTap);
+            backgroundTap.Tapped-=BackgroundTap_Tapped;
         }
 
         private void BtnFuel_Clicked(object sender,EventArgs e) {

@@ -301,6 +301,7 @@ namespace SolroNia.Views
                         {
                             Device.BeginInvokeOnMainThread(() =>
                             {
+                                if (BindingContext != station) return;
                                 GrdDownloading.IsVisible = false;
                                 GetFuelPrices(station);
                             });
@@ -309,6 +310,7 @@ namespace SolroNia.Views
                         {
                             Device.BeginInvokeOnMainThread(() =>
                             {
+                                if (BindingContext != station) return;
                                 LblDownloading.Text = "No internet connection.";
                                 ActDownloading.IsVisible = ActDownloading.IsRunning = false;
                                 GrdDownloading.BackgroundColor = FuelColor.Red;

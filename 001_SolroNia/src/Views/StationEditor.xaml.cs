@@ -145,7 +145,10 @@ namespace SolroNia.Views {
 							MainPage.Current.AddPopup(new QuestionPopup("Sorry!", "I was unable to find that address. Please try again.", "Ok", null, null, (int r) => { AddNewSiteAtAddress(t); }));
 					} else {
 						loader.Close();
-						MainPage.Current.AddPopup(new QuestionPopup("Sorry!", "I was unable to find that address. Please try again.", "Ok", null, null, (int r) => { AddNewSiteAtAddress(t); }));
+						if(cancelled)
+							this.RemoveFromParent();
+						else
+							MainPage.Current.AddPopup(new QuestionPopup("Sorry!", "I was unable to find that address. Please try again.", "Ok", null, null, (int r) => { AddNewSiteAtAddress(t); }));
 					}
 				} else
 					this.RemoveFromParent();
@@ -186,6 +189,10 @@ namespace SolroNia.Views {
 						place = newPlace;
 				}
 				loader.Close();
+				if(cancelled) {
+					this.RemoveFromParent();
+					return;
+				}
 			}
 
 			Device.BeginInvokeOnMainThread(() => {
@@ -265,6 +272,8 @@ namespace SolroNia.Views {
 						if(!StationList.Current.isOpen) MyMap.Current.SetPadding(new Thickness(0));
 						BindingContext = null;
 						Current = null;
+						StationDetails.Current.SizeChanged -= StationDetails_SizeChanged;
+						MainPage.Current.SizeChanged -= MainPage_SizeChanged;
 						this.RemoveFromParent();
 						MyMap.Current?.SetZoomInButtonsMargin();
 						MyMap.Current.RemoveAllMapPins();

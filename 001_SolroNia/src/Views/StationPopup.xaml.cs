@@ -242,13 +242,13 @@ namespace SolroNia.Views {
 
             if ( BindingContext is Site station ) {
 
-                MainPage.Current.AddPopup ( new QuestionPopup ( "Navigate", "Would you like to launch navigation?", "No", "Yes", null, i => {
+                MainPage.Current.AddPopup ( new QuestionPopup ( "Navigate", "Would you like to launch navigation?", "No", "Yes", null, async i => {
 
                     if ( i == 1 ) {
 
                         try {
 
-                            new Xamarin.Essentials.Location ( station.lat, station.lng ).OpenMapsAsync ( new MapLaunchOptions { NavigationMode = NavigationMode.Transit, Name = station.getTitle } );
+                            await new Xamarin.Essentials.Location ( station.lat, station.lng ).OpenMapsAsync ( new MapLaunchOptions { NavigationMode = NavigationMode.Transit, Name = station.getTitle } );
 
                         } catch ( Exception ) {
 

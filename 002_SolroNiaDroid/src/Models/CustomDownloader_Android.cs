@@ -38,8 +38,8 @@ namespace SolroNia.Droid.Models
                     connection.RequestMethod = "POST";
 
                     connection.SetRequestProperty("Connection", "Keep-Alive");
-                    connection.SetRequestProperty("Content-Type", "application/x-www-form-urlencoded charset=utf-8");
-                    connection.SetRequestProperty("Content-Length", postMessage.Length.ToString());
+                    connection.SetRequestProperty("Content-Type", "application/x-www-form-urlencoded; charset=utf-8");
+                    connection.SetRequestProperty("Content-Length", Encoding.UTF8.GetByteCount(postMessage).ToString());
 
                     /* write */
                     System.IO.Stream outStream = connection.OutputStream;

@@ -40,7 +40,7 @@ namespace SolroNia.Models.Core
 		{
 			get
 			{
-				double minDimm = Math.Max(MainPage.Current.Width, MainPage.Current.Height);
+				double minDimm = Math.Min(MainPage.Current.Width, MainPage.Current.Height);
 
 				if (minDimm < 500) return 9;
 				if (minDimm < 1000) return 10;

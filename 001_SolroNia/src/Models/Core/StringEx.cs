@@ -49,7 +49,7 @@ namespace SolroNia.Models.Core
 			if (s == null || s.Length == 0) return 0;
 			try
 			{
-				return Convert.ToDouble(s);
+				return Convert.ToDouble(s, Kore.cultureInfo);
 			}
 			catch (Exception)
 			{
@@ -108,7 +108,7 @@ namespace SolroNia.Models.Core
 				char c = text[i];
 				if (char.IsSurrogate(text,i))
 				{
-					if (text[i] >= 0xD800 && text[i] <= 0xDBFF && text[i + 1] >= 0xDC00 && text[i + 1] <= 0xDFFF)
+					if (text[i] >= 0xD800 && text[i] <= 0xDBFF && i + 1 < text.Length && text[i + 1] >= 0xDC00 && text[i + 1] <= 0xDFFF)
 					{
 						// Surrogate pair
 						int uc = (((text[i] - 0xD800) << 10) + (text[i + 1] - 0xDC00)) + 0x10000;
@@ -118,7 +118,7 @@ namespace SolroNia.Models.Core
 					}
 					else
 					{
-						text = text.Substring(0, i) + text.Substring(i + 2);
+						text = text.Substring(0, i) + text.Substring(i + 1);
 					}
 				}
 				else if ((c < 32 && c != '\n') || c > 0x00FF)

@@ -393,7 +393,7 @@ namespace SolroNia.Views.Map
         private CustomMapPin GetBestDeletedPin(Site site)
         {
             for (var i = 0; i < deletedPins.Count; ++i)
-                if (deletedPins[i].site.id == currentlySelectedPinId ||
+                if (deletedPins[i].site.id == site.id ||
                     deletedPins[i].site.lat == site.lat && deletedPins[i].site.lng == site.lng)
                 {
                     var cmp = deletedPins[i];

@@ -122,9 +122,9 @@ namespace SolroNia.Views.Popups
                 AbsMonth.Children.Add(lblItem);
             }
 
-            // Builds the day column from the start date's own year, which can differ from the
-            // capped selectedYear.
-            UpdateDayList(Time.GetDayYear(this.day), Time.GetDayMonth(this.day));
+            // Builds the day column from the capped selectedYear, so 29 February of a later leap
+            // year becomes the 28th when the current year is not one.
+            UpdateDayList(selectedYear, selectedMonth);
 
             ResetCells(AbsDay, selectedDay - 1);
             ResetCells(AbsMonth, selectedMonth - 1);

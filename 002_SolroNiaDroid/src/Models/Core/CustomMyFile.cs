@@ -15,7 +15,7 @@ namespace SolroNia.Droid.Models.Core
         {
             try
             {
-                File i = Android.App.Application.Context.GetFileStreamPath(dataDir + filename);
+                File i = Android.App.Application.Context.GetFileStreamPath(filename);
                 return i.Exists();
             }
             catch (FileNotFoundException e)
@@ -81,30 +81,27 @@ namespace SolroNia.Droid.Models.Core
         {
             if (content == null) return;
 
+            FileOutputStream outputStream = null;
             try
             {
                 File theFile = Android.App.Application.Context.GetFileStreamPath(filename);
 
-                FileOutputStream outputStream = new FileOutputStream(theFile);
+                outputStream = new FileOutputStream(theFile);
                 outputStream.Write(content, offset, length);
-                outputStream.Close();
             }
-            catch (Exception e)
+            finally
             {
+                if (outputStream != null)
+                    outputStream.Close();
             }
         }
 
         public async Task IRename(String oldFilename, String newFilename)
         {
-            try
-            {
-                File oldFile = Android.App.Application.Context.GetFileStreamPath(oldFilename);
-                File newFile = Android.App.Application.Context.GetFileStreamPath(newFilename);
-                oldFile.RenameTo(newFile);
-            }
-            catch (Exception e)
-            {
-            }
+            File oldFile = Android.App.Application.Context.GetFileStreamPath(oldFilename);
+            File newFile = Android.App.Application.Context.GetFileStreamPath(newFilename);
+            if (!oldFile.RenameTo(newFile))
+                throw new IOException("Unable to rename " + oldFilename + " to " + newFilename);
         }
     }
 }
