@@ -411,8 +411,6 @@ namespace SolroNia.Views
 								if (b == 1)
 								{
 									Logbook.Current.LoadCar (Logbook.Current.CurrentCar, true);
-
-									refreshDate = false;
 								}
 							}
 						), -1);
@@ -438,8 +436,6 @@ namespace SolroNia.Views
 							if (b == 1)
 							{
 								Logbook.Current.LoadCar (Logbook.Current.CurrentCar, true);
-
-								refreshDate = false;
 							}
 						}
 					), -1);

@@ -9,8 +9,6 @@ namespace SolroNia.Droid.Models.Core
 {
     public class CustomMyFile : MyFile, MyFile.IFileControls
     {
-        string dataDir = Android.App.Application.Context.ApplicationInfo.DataDir + "/";
-
         public async Task<bool> IExists(string filename)
         {
             try
