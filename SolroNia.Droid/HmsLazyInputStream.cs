@@ -19,8 +19,7 @@ namespace SolroNia.Droid
         {
             try
             {
-				Stream stream = context.Assets.Open("agconnect-services.json");
-				return stream;
+				return context.Assets.Open("agconnect-services.json");
             }
             catch (Exception e)
             {

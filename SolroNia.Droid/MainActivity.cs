@@ -61,9 +61,7 @@ namespace SolroNia.Droid
 			Xamarin.Essentials.Platform.Init(this, savedInstanceState);
 			Plugin.CurrentActivity.CrossCurrentActivity.Current.Init(this, savedInstanceState);
 			MainPage.StartupUri = Intent.DataString;
-			App app = new App();
-
-			LoadApplication(app);
+			LoadApplication(new App());
 			Xamarin.Forms.PlatformConfiguration.AndroidSpecific.Application.UseWindowSoftInputModeAdjust(Xamarin.Forms.Application.Current.On<Xamarin.Forms.PlatformConfiguration.Android>(), WindowSoftInputModeAdjust.Pan);
 		}
 

@@ -68,7 +68,7 @@ namespace SolroNia.Droid
 			NativeMap           = map;
 			NativeMap.MapClick += NativeMap_MapClick;
 			NativeMap.MarkerClick += NativeMap_MarkerClick;
-			NativeMap.MarkerDragEnd += NativeMap_MarkerDragEnd1;
+			NativeMap.MarkerDragEnd += NativeMap_MarkerDragEnd;
 			NativeMap.CameraMove += NativeMap_CameraMove;
 			NativeMap.MyLocationEnabled                    = true;
 			NativeMap.UiSettings.MyLocationButtonEnabled   = false;
@@ -113,7 +113,7 @@ namespace SolroNia.Droid
 			{ 
 				// Span sizes are absolute lat/lng differences of the visible bounds, e.g. north
 				// -20 and south -30 give 10 degrees.
-				MapSpan span = new MapSpan(
+				return new MapSpan(
 					new Position(
 						NativeMap.CameraPosition.Target.Latitude,
 						NativeMap.CameraPosition.Target.Longitude
@@ -127,7 +127,6 @@ namespace SolroNia.Droid
 						NativeMap.Projection.VisibleRegion.LatLngBounds.Southwest.Longitude
 					)
 				);
-				return span;
 			}
 			// Before the map is ready, an empty span at 0,0 stands in for the view.
 			return new MapSpan(new Position(0, 0), 0, 0);
@@ -244,7 +243,7 @@ namespace SolroNia.Droid
 			MyMap.Current.MoveMapTo(l);
 		}
 
-		private void NativeMap_MarkerDragEnd1(object sender, HuaweiMap.MarkerDragEndEventArgs e)
+		private void NativeMap_MarkerDragEnd(object sender, HuaweiMap.MarkerDragEndEventArgs e)
 		{
 			// Updates the stored copy in place, so GetDragPinLocation returns the dropped
 			// position.

@@ -40,7 +40,7 @@ namespace SolroNia.Droid
         protected override void OnElementPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             base.OnElementPropertyChanged(sender, e);
-            if (e.PropertyName == "IsShowingUser")
+            if (e.PropertyName == Xamarin.Forms.Maps.Map.IsShowingUserProperty.PropertyName)
             {
                 if (NativeMap != null)
                 {
@@ -59,7 +59,6 @@ namespace SolroNia.Droid
         {
             base.OnElementChanged(e);
 
-            var oldElement = e.OldElement;
             if (e.NewElement != null)
             {
                 Control.GetMapAsync(this);

@@ -200,8 +200,7 @@ namespace SolroNia {
 			}
 			tries = 0;
 			if (StartupUri != null) {
-				String uri = StartupUri;
-				uri = uri.Trim ();
+				String uri = StartupUri.Trim ();
 				Int32 i = uri.IndexOf ("://");
 				String [] strings = null;
 				if (i != -1) {

@@ -24,7 +24,7 @@ namespace SolroNia.Droid.Models
                 //create post message
                 string postMessage = "";
                 for (int i = 0; i < _keys.Length; i++)
-                    postMessage += _keys[i] + "=" + Kore.HtmlEncode(_data[i]) + "&";
+                    postMessage += _keys[i] + "=" + Kore.UrlEncode(_data[i]) + "&";
 
                 try
                 {

@@ -26,10 +26,10 @@ namespace SolroNia.Droid.Models
                 (customPin.markerOptions as MarkerOptions).SetPosition(new LatLng(customPin.site.lat, customPin.site.lng));
             }
 
-            MakeMapPinAsync(customPin);
+            MakeMapPin(customPin);
         }
 
-        private void MakeMapPinAsync(CustomMapPin customPin)
+        private void MakeMapPin(CustomMapPin customPin)
         {
             // slow if you remake pins
             SolroNia.Models.FuelBrand brand = SolroNia.Models.FuelBrand.Get(customPin.site.brand);
@@ -88,9 +88,9 @@ namespace SolroNia.Droid.Models
 
             int dp19 = dpToPx(19);
             if (customPin.site.isPriceOld || customPin.site.price == -1)
-                paint.Color = new Android.Graphics.Color((int)Android.Graphics.Color.Red);
+                paint.Color = Android.Graphics.Color.Red;
             else
-                paint.Color = new Android.Graphics.Color((int)Android.Graphics.Color.Black);
+                paint.Color = Android.Graphics.Color.Black;
 
             canvas.DrawText(GetPrice(customPin.site.price), canvas.Width / 2 - 1, dp19, paint);
 
@@ -144,7 +144,7 @@ namespace SolroNia.Droid.Models
         public int dpToPx(int dp)
         {
             float density = Android.App.Application.Context.Resources.DisplayMetrics.Density;
-            return (int)((float)dp * density + 0.5);
+            return (int)(dp * density + 0.5);
         }
 
         public void SetAnchor(object pin, float x, float y)

@@ -28,7 +28,7 @@ namespace SolroNia.Models
 
         public interface ISQLite
         {
-            Task<SQLiteConnection> GetConnection(string v);
+            Task<SQLiteConnection> GetConnection(string file);
         }
 
         public static SQLiteConnection cityDB = null;
@@ -53,13 +53,13 @@ namespace SolroNia.Models
             }
         }
 
-        public static List<City> GetItemsContaining(string contain)
+        public static List<City> GetCitiesStartingWith(string prefix)
         {
             try
             {
                 lock (LockerCity)
                 {
-                    return cityDB.Query<City>("SELECT * FROM [cities] WHERE [name] LIKE ? LIMIT 50", contain.Trim() + "%");
+                    return cityDB.Query<City>("SELECT * FROM [cities] WHERE [name] LIKE ? LIMIT 50", prefix.Trim() + "%");
                 }
             }
             catch(Exception ex) { }
@@ -366,10 +366,10 @@ namespace SolroNia.Models
 
             lock (LockerSite)
             {
-                List<Site> negative = siteDB.Query<Site>("SELECT * FROM [Site] ORDER BY id ASC LIMIT 1");
-                if (negative.Count > 0)
+                List<Site> lowest = siteDB.Query<Site>("SELECT * FROM [Site] ORDER BY id ASC LIMIT 1");
+                if (lowest.Count > 0)
                 {
-                    newId = Math.Min(newId, negative[0].id - 1);
+                    newId = Math.Min(newId, lowest[0].id - 1);
                 }
             }
 
@@ -396,13 +396,11 @@ namespace SolroNia.Models
 
         public static List<FuelType> GetFuelTypes()
         {
-            List<FuelType> fuelTypes = null;
             lock (LockerFuel)
             {
                 try
                 {
-                    fuelTypes = fuelDB.Query<FuelType>("SELECT * FROM [FuelType]");
-                    return fuelTypes;
+                    return fuelDB.Query<FuelType>("SELECT * FROM [FuelType]");
                 }
                 catch (Exception ex) { }
 
@@ -457,13 +455,13 @@ namespace SolroNia.Models
                     // Daher müssen wir das doofe INSERT selber machen... :(
                     // Schreckliches Flickwerk
                 }
-                catch (Exception ex) { Task.Run(() => Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=" + p.station + "&price=" + p.price + "&exception=" + Kore.HtmlEncode("DB 353: " + ex.ToString()))); }
+                catch (Exception ex) { Task.Run(() => Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=" + p.station + "&price=" + p.price + "&exception=" + Kore.UrlEncode("DB 353: " + ex.ToString()))); }
 
                 try
                 {
                     priceDB.Insert(p);
                 }
-                catch (Exception ex) { Task.Run(() => Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=" + p.station + "&price=" + p.price + "&exception=" + Kore.HtmlEncode("DB 358: " + ex.ToString()))); }
+                catch (Exception ex) { Task.Run(() => Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=" + p.station + "&price=" + p.price + "&exception=" + Kore.UrlEncode("DB 358: " + ex.ToString()))); }
             }
         }
 
@@ -595,7 +593,7 @@ namespace SolroNia.Models
                 {
                     carDB.Insert(h);
                 }
-                catch (Exception ex) { Task.Run(() => Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=123&price=123&exception=" + Kore.HtmlEncode("DB 459: " + ex.ToString()))); }
+                catch (Exception ex) { Task.Run(() => Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=123&price=123&exception=" + Kore.UrlEncode("DB 459: " + ex.ToString()))); }
             }
         }
 
@@ -607,7 +605,7 @@ namespace SolroNia.Models
                 {
                     carDB.Update(h);
                 }
-                catch (Exception ex) { Task.Run(() => Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=123&price=123&exception=" + Kore.HtmlEncode("HE 369: " + ex.ToString()))); }
+                catch (Exception ex) { Task.Run(() => Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=123&price=123&exception=" + Kore.UrlEncode("HE 369: " + ex.ToString()))); }
             }
         }
 

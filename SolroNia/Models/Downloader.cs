@@ -64,12 +64,12 @@ namespace SolroNia.Models {
             while(Database.siteDB.IsInTransaction) //We don't want to get interrupted by LoadVisibleStations. Its much quicker if we have exclusive access.
                 await Task.Delay(10);
             if(getInitList) {
-                Toast.Show(MainPage.Current, "Clearing database.", 2000);
+                Toast.Show(MainPage.Current, "Clearing database.", Toast.SHORT);
                 Database.siteDB.BeginTransaction();
                 foreach(Site s in Database.GetAllSites())
                     Database.DeleteSite(s);
                 Database.siteDB.Commit();
-                Toast.Show(MainPage.Current, "Starting download.", 2000);
+                Toast.Show(MainPage.Current, "Starting download.", Toast.SHORT);
             }
             Database.siteDB.BeginTransaction();
             bool checkForUpdates = false;
@@ -80,9 +80,9 @@ namespace SolroNia.Models {
                 string result = await Get(url);
                 if(result!=null&&result.Trim()!=""&&result.Length>1) {
                     int utime;
-                    if(getInitList) Toast.Show(MainPage.Current, "Download complete.", 2000);
+                    if(getInitList) Toast.Show(MainPage.Current, "Download complete.", Toast.SHORT);
                     if(result.Contains("<fail>")) {
-                        if(getInitList) Toast.Show(MainPage.Current, "Download failed. Try again.", 2000);
+                        if(getInitList) Toast.Show(MainPage.Current, "Download failed. Try again.", Toast.SHORT);
                         Database.siteDB.Commit();
                         return;
                     }
@@ -95,11 +95,11 @@ namespace SolroNia.Models {
                             s.id = int.Parse(station.Attribute("id").Value);
                             s.brand = int.Parse(station.Attribute("br").Value);
                             if(s.brand==100) s.name = station.Attribute("na").Value;
-                            s.address = station.Attribute("ad").Value.ToString();
-                            s.city = station.Attribute("su").Value.ToString();
+                            s.address = station.Attribute("ad").Value;
+                            s.city = station.Attribute("su").Value;
                             s.state = int.Parse(station.Attribute("st").Value);
                             s.postcode = int.Parse(station.Attribute("pc").Value);
-                            s.phone = station.Attribute("ph").Value.ToString();
+                            s.phone = station.Attribute("ph").Value;
                             s.lat = Double.Parse(station.Attribute("la").Value, Kore.cultureInfo);
                             s.lng = Double.Parse(station.Attribute("ln").Value, Kore.cultureInfo);
                             s.flags = int.Parse(station.Attribute("fl").Value);
@@ -122,7 +122,7 @@ namespace SolroNia.Models {
                         Xamarin.Forms.Device.BeginInvokeOnMainThread(() => { Xamarin.Essentials.Clipboard.SetTextAsync(utime.ToString()); });
                         MainPage.Current.AddPopup(new QuestionPopup("Complete", "Get init list completed. "+utime+" has been copied to clipboard. Paste this into code and save DB file to resources.", "ok"), -1);
                     }
-                    if(xml.Element("list").Attribute("more").Value.ToString()=="1") checkForUpdates=true;
+                    if(xml.Element("list").Attribute("more").Value=="1") checkForUpdates=true;
                     else checkForUpdates=false;
                 } else checkForUpdates=false;
             } while(checkForUpdates);
@@ -136,7 +136,7 @@ namespace SolroNia.Models {
                         if(s!=null&&!StationList.Current.AllStations.Contains(s)) {
                             StationEditor.Current.SlideOut(true, false, false);
                             StationDetails.Current?.Close();
-                            Toast.Show(MainPage.Current, "Database updated.", 2000);
+                            Toast.Show(MainPage.Current, "Database updated.", Toast.SHORT);
                         }
                     }
                     if(StationPopup.Current?.isOpen ?? false)
@@ -253,7 +253,7 @@ namespace SolroNia.Models {
             if(stations.Count>0) {
                 for(int si = 0; si < stations.Count; si++) {
                     int stationID = stations[si].id<=-1000000?0:Math.Abs(stations[si].id);//Need to handle special stations here. If station id is -1,000,000 then the webservice will treat this as a new station and will save it.
-                    string result = await Get(Kore.url+"addstation.php?ver="+Kore.Ver+"&id="+stationID.ToString()+"&brand="+stations[si].brand.ToString()+"&name="+Kore.HtmlEncode(stations[si].name)+"&phone="+Kore.HtmlEncode(stations[si].phone)+"&street="+Kore.HtmlEncode(stations[si].address)+"&suburb="+Kore.HtmlEncode(stations[si].city)+"&state="+stations[si].state.ToString()+"&pcode="+stations[si].postcode.ToString()+"&lat="+((float)stations[si].lat).ToString(Kore.cultureInfo)+"&lng="+((float)stations[si].lng).ToString(Kore.cultureInfo)+"&flags="+stations[si].flags.ToString()+"&device="+Xamarin.Essentials.Preferences.Get("Device_Id", ""));
+                    string result = await Get(Kore.url+"addstation.php?ver="+Kore.Ver+"&id="+stationID.ToString()+"&brand="+stations[si].brand.ToString()+"&name="+Kore.UrlEncode(stations[si].name)+"&phone="+Kore.UrlEncode(stations[si].phone)+"&street="+Kore.UrlEncode(stations[si].address)+"&suburb="+Kore.UrlEncode(stations[si].city)+"&state="+stations[si].state.ToString()+"&pcode="+stations[si].postcode.ToString()+"&lat="+((float)stations[si].lat).ToString(Kore.cultureInfo)+"&lng="+((float)stations[si].lng).ToString(Kore.cultureInfo)+"&flags="+stations[si].flags.ToString()+"&device="+Xamarin.Essentials.Preferences.Get("Device_Id", ""));
                     if(result!=null&&result.Length>0) {
                         if(result.StartsWith("saved:")) {
                             int newID = Kore.StringToInt(result.Substring(6));

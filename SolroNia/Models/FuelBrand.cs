@@ -47,11 +47,11 @@ namespace SolroNia.Models {
         }
 
         public static List<FuelBrand> GetBrandsAsList() {
-            List<FuelBrand> brandNames = new List<FuelBrand>();
+            List<FuelBrand> brands = new List<FuelBrand>();
             foreach(FuelBrand fuelBrand in list)
                 if(fuelBrand!=null)
-                    brandNames.Add(fuelBrand);
-            return brandNames;
+                    brands.Add(fuelBrand);
+            return brands;
         }
 
     }

@@ -27,10 +27,10 @@ namespace SolroNia.Models
             double clat = lat * 0.0174532925;
             double clng = lng * 0.0174532925;
             double destLat = c.lat * 0.0174532925;
-            double destLng = c.lng * 0.0174532925 - clng;
+            double dLng = c.lng * 0.0174532925 - clng;
             double a = Math.Pow(Math.Sin((destLat - clat) / 2), 2)
                     + Math.Cos(clat) * Math.Cos(destLat) *
-                    Math.Pow(Math.Sin(destLng / 2), 2);
+                    Math.Pow(Math.Sin(dLng / 2), 2);
             // Haversine formula with 12740 as the Earth's diameter, so the result is in
             // kilometres.
             return 12740 * Math.Atan2(Math.Sqrt(a), Math.Sqrt(1 - a));
@@ -45,8 +45,8 @@ namespace SolroNia.Models
             if (direction < 0) direction += (float)(2 * Math.PI);
             // Adding half a 45° sector centres each name on its heading; 350° gives 8, and %8 maps
             // that to N.
-            int dirByte = (int)((direction + (Math.PI / 8)) / (Math.PI / 4));
-            return BEARING_NAMES[dirByte % 8];
+            int sector = (int)((direction + (Math.PI / 8)) / (Math.PI / 4));
+            return BEARING_NAMES[sector % 8];
         }
     }
 }

@@ -341,23 +341,23 @@ namespace SolroNia.ViewModels
             double kmDollarMax = 0;
             double dollar100Min = double.MaxValue;
             double dollar100Max = 0;
-            int enumerations = 0;
+            int averagedCount = 0;
 
             // Counts full fills seen so far, including the current entry. An entry is averaged
             // only once this count is positive, so entries before the first full fill in list
             // order are skipped.
-            int lastFullPos = 0;
+            int fullFillsSeen = 0;
             for (int i = 0; i < history.Count; i++)
             {
                 History h = history[i];
                 if (h.full)
-                    lastFullPos++;
+                    fullFillsSeen++;
                 // An entry is averaged only if it is not the first, its reading is below the
                 // previous entry's reading, and its kml is positive. Readings 1500 then 1200 with
                 // kml 12 add 12 to kmpl and 300 to totalDistance.
                 if (i > 0)
                 {
-                    if (lastFullPos > 0)
+                    if (fullFillsSeen > 0)
                     {
                         if (h.odometer < history[i-1].odometer)
                         {
@@ -367,7 +367,7 @@ namespace SolroNia.ViewModels
                                 dp100 += h.dollar100;
                                 kpd += h.kmDollar;
                                 lp100 += h.l100;
-                                enumerations += 1;
+                                averagedCount += 1;
                                 totalDistance += (history[i - 1].odometer - history[i].odometer);
                             }
                         }
@@ -391,13 +391,13 @@ namespace SolroNia.ViewModels
                 dollar100Max = (h.dollar100 > dollar100Max && h.dollar100 < double.PositiveInfinity) ? h.dollar100 : dollar100Max;
             }
 
-            // totalDistance only gates the output. When no entry qualifies, it and enumerations
+            // totalDistance only gates the output. When no entry qualifies, it and averagedCount
             // stay 0, and the texts are empty instead of showing a 0/0 result. The infinity checks
             // hide an average whose sum included an infinite l100 or dollar100.
-            KmPerL = (totalDistance > 0) ? (kmpl / enumerations).ToString("N2") + " km" : "";
-            LPer100Km = (totalDistance > 0 && !double.IsInfinity(lp100 / enumerations)) ? (lp100 / enumerations).ToString("0.00") + " L" : "";
-            KmPerDollar = (totalDistance > 0) ? (kpd / enumerations).ToString("N2") + " km" : "";
-            DollarPer100Km = (totalDistance > 0 && !double.IsInfinity(dp100 / enumerations)) ? (dp100 / enumerations).ToString("$0.00") : "";
+            KmPerL = (totalDistance > 0) ? (kmpl / averagedCount).ToString("N2") + " km" : "";
+            LPer100Km = (totalDistance > 0 && !double.IsInfinity(lp100 / averagedCount)) ? (lp100 / averagedCount).ToString("0.00") + " L" : "";
+            KmPerDollar = (totalDistance > 0) ? (kpd / averagedCount).ToString("N2") + " km" : "";
+            DollarPer100Km = (totalDistance > 0 && !double.IsInfinity(dp100 / averagedCount)) ? (dp100 / averagedCount).ToString("$0.00") : "";
 
             // Sentinels that were never replaced give empty text.
             KmPerLMin = (minKmL < double.MaxValue) ? minKmL.ToString("N2") + " km" : "";

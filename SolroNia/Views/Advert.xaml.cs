@@ -32,7 +32,7 @@ namespace SolroNia.Views
             } else
             {
                 //iOS still needs to use Admob
-                if (Device.RuntimePlatform != "UWP")
+                if (Device.RuntimePlatform != Device.UWP)
                 {
                     MTAdView Ad = new MTAdView();
 
@@ -76,7 +76,7 @@ namespace SolroNia.Views
 
                 MainPage.Current?.ContentPage_SizeChanged(MainPage.Current, null);
 
-                if (Device.RuntimePlatform != "iOS")
+                if (Device.RuntimePlatform != Device.iOS)
                 {
                     Purchasing.CheckIfPurchased(true);
                 }

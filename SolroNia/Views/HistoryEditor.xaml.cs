@@ -447,19 +447,19 @@ namespace SolroNia.Views
 			{
 				// Show last added
 				try { Logbook.Current?.ScrollToHistory (h);	}
-				catch (Exception er) { Task.Run (() => { return Downloader.Get (url + "crash.php?ver=" + Ver + "&station=123&price=123&exception=" + HtmlEncode ("HE 304: " + er.ToString()));	});	}
+				catch (Exception er) { Task.Run (() => { return Downloader.Get (url + "crash.php?ver=" + Ver + "&station=123&price=123&exception=" + UrlEncode ("HE 304: " + er.ToString()));	});	}
 
 				// Update running average
 				try { Logbook.Current?.CalculateEconomy (Logbook.Current.CurrentCarVM.history); }
-				catch (Exception er) { Task.Run (() => { return Downloader.Get (url + "crash.php?ver=" + Ver + "&station=123&price=123&exception=" + HtmlEncode ("HE 309: " + er.ToString ())); }); }
+				catch (Exception er) { Task.Run (() => { return Downloader.Get (url + "crash.php?ver=" + Ver + "&station=123&price=123&exception=" + UrlEncode ("HE 309: " + er.ToString ())); }); }
 
 				// Update history distance between values
 				try { Logbook.Current?.CalculateDistanceBetween (Logbook.Current.CurrentCarVM.history); }
-				catch (Exception er) { Task.Run (() => { return Downloader.Get (url + "crash.php?ver=" + Ver + "&station=123&price=123&exception=" + HtmlEncode ("HE 314: " + er.ToString ())); }); }
+				catch (Exception er) { Task.Run (() => { return Downloader.Get (url + "crash.php?ver=" + Ver + "&station=123&price=123&exception=" + UrlEncode ("HE 314: " + er.ToString ())); }); }
 
 				// Update data
 				try { Logbook.Current?.CurrentCarVM.UpdateEconomy (); }
-				catch (Exception er) { Task.Run (() => { return Downloader.Get (url + "crash.php?ver=" + Ver + "&station=123&price=123&exception=" + HtmlEncode ("HE 319: " + er.ToString ())); }); }
+				catch (Exception er) { Task.Run (() => { return Downloader.Get (url + "crash.php?ver=" + Ver + "&station=123&price=123&exception=" + UrlEncode ("HE 319: " + er.ToString ())); }); }
 			}
 
 			// Animation

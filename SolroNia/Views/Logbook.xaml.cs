@@ -35,7 +35,7 @@ namespace SolroNia.Views
 			{
 				Task.Run(() =>
 			   {
-				   return Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=123&price=0&exception=" + Kore.HtmlEncode("Log 32: car is null"));
+				   return Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=123&price=0&exception=" + Kore.UrlEncode("Log 32: car is null"));
 			   });
 
 				return;
@@ -58,7 +58,7 @@ namespace SolroNia.Views
 			{
 				Task.Run(() =>
 			   {
-				   return Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=123&price=0&exception=" + Kore.HtmlEncode("Log 43: " + e.ToString()));
+				   return Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=123&price=0&exception=" + Kore.UrlEncode("Log 43: " + e.ToString()));
 			   });
 			}
 			Device.BeginInvokeOnMainThread(() =>
@@ -71,7 +71,7 @@ namespace SolroNia.Views
 			   {
 				   Task.Run(() =>
 				  {
-					  return Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=123&price=0&exception=" + Kore.HtmlEncode("Log 49: " + e.ToString()));
+					  return Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=123&price=0&exception=" + Kore.UrlEncode("Log 49: " + e.ToString()));
 				  });
 			   }
 			   try
@@ -82,7 +82,7 @@ namespace SolroNia.Views
 			   {
 				   Task.Run(() =>
 				  {
-					  return Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=123&price=0&exception=" + Kore.HtmlEncode("Log 54: " + e.ToString()));
+					  return Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=123&price=0&exception=" + Kore.UrlEncode("Log 54: " + e.ToString()));
 				  });
 			   }
 			   try
@@ -93,7 +93,7 @@ namespace SolroNia.Views
 			   {
 				   Task.Run(() =>
 				  {
-					  return Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=123&price=0&exception=" + Kore.HtmlEncode("Log 59: " + e.ToString()));
+					  return Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=123&price=0&exception=" + Kore.UrlEncode("Log 59: " + e.ToString()));
 				  });
 			   }
 			   try
@@ -104,7 +104,7 @@ namespace SolroNia.Views
 			   {
 				   Task.Run(() =>
 				  {
-					  return Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=123&price=0&exception=" + Kore.HtmlEncode("Log 64: " + e.ToString()));
+					  return Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=123&price=0&exception=" + Kore.UrlEncode("Log 64: " + e.ToString()));
 				  });
 			   }
 			   try
@@ -115,7 +115,7 @@ namespace SolroNia.Views
 			   {
 				   Task.Run(() =>
 				  {
-					  return Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=123&price=0&exception=" + Kore.HtmlEncode("Log 69: " + e.ToString()));
+					  return Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=123&price=0&exception=" + Kore.UrlEncode("Log 69: " + e.ToString()));
 				  });
 			   }
 		   });

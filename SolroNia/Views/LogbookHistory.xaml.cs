@@ -26,7 +26,7 @@ namespace SolroNia.Views
 
         void MainPage_SizeChanged(object sender, EventArgs e)
         {
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                 LstHistory.Margin = new Thickness(0, 0, Display.GetSafeZone(false).Right, 0);
             }
@@ -39,7 +39,7 @@ namespace SolroNia.Views
                 object item = ((CollectionView)sender).SelectedItem;
                 if (item is History h)
                 {
-                    if (Device.RuntimePlatform != "UWP")
+                    if (Device.RuntimePlatform != Device.UWP)
                     {
                         h.isSelected = true;
 

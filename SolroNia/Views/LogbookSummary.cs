@@ -60,7 +60,7 @@ namespace SolroNia.Views {
                         Database.DeleteCar(Logbook.Current.CurrentCar);
                         Logbook.Current.CurrentCar = null;
                         Logbook.Current.CurrentCarVM = null;
-                        Toast.Show(MainPage.Current, "Car deleted!", 2000);
+                        Toast.Show(MainPage.Current, "Car deleted!", Toast.SHORT);
 
                         var cards = Database.GetCars();
                         if (cards == null || (cards != null && cards.Count == 0)) NewCar();
@@ -160,7 +160,7 @@ namespace SolroNia.Views {
             MainPage.Current.AddPopup(new ListPopup("Export Logbook", desc, options, -1, (i, o) => {
 				if (i == 0) {
 					Clipboard.SetTextAsync(str);
-					Toast.Show(MainPage.Current, "Copied to clipboard", 2000);
+					Toast.Show(MainPage.Current, "Copied to clipboard", Toast.SHORT);
 				} else if (i == 1) ExportLogbook(str);
 			}), -1);
         }
@@ -211,7 +211,7 @@ namespace SolroNia.Views {
                             }
                         }
                         Database.carDB.Commit();
-                        Toast.Show(MainPage.Current, "Logbook imported successfully!", 4000);
+                        Toast.Show(MainPage.Current, "Logbook imported successfully!", Toast.LONG);
                         Logbook.Current.LoadCar(car, true);
                     } else {
                         MainPage.Current.AddPopup(new QuestionPopup("Sorry!", "There was an error while importing. Please check your code and try again.", "Close", null, null, null), -1);

@@ -122,7 +122,7 @@ namespace SolroNia.Views {
                 LstCities.IsVisible=false;
             } else {
                 //Update the cities to display
-                cities=Database.GetItemsContaining(e.NewTextValue.Trim());
+                cities=Database.GetCitiesStartingWith(e.NewTextValue.Trim());
                 if(cities.Count>0) {
                     LstCities.ItemsSource=cities;
                     LstCities.IsVisible=true;

@@ -107,7 +107,7 @@ namespace SolroNia.Views
         private void Flagtap_Tapped(object sender, EventArgs e)
         {
             if (sender is Image)
-                Toast.Show(MainPage.Current, (sender as Image).StyleId, 2000);
+                Toast.Show(MainPage.Current, (sender as Image).StyleId, Toast.SHORT);
         }
 
         private void ContentView_SizeChanged(object sender, EventArgs e)
@@ -400,7 +400,7 @@ namespace SolroNia.Views
                         }
                         catch (Exception)
                         {
-                            Toast.Show(MainPage.Current, "Unable to make call.", 2000);
+                            Toast.Show(MainPage.Current, "Unable to make call.", Toast.SHORT);
                         }
                     }
                 }), -1);
@@ -432,11 +432,11 @@ namespace SolroNia.Views
                     Site station = BindingContext as Site;
                     if (station != null)
                     {
-                        string response = await Downloader.Get(Kore.url + "deletestation.php?ver=" + Kore.Ver + "&station=" + Math.Abs(station.id) + "&reason=" + Kore.HtmlEncode(t.Trim()) + "&device=" + Preferences.Get("Device_Id", ""));
+                        string response = await Downloader.Get(Kore.url + "deletestation.php?ver=" + Kore.Ver + "&station=" + Math.Abs(station.id) + "&reason=" + Kore.UrlEncode(t.Trim()) + "&device=" + Preferences.Get("Device_Id", ""));
                         if (response != null && response.Contains("saved:"))
-                            Toast.Show(MainPage.Current, "Report sent. Thank you!", 2000);
+                            Toast.Show(MainPage.Current, "Report sent. Thank you!", Toast.SHORT);
                         else
-                            Toast.Show(MainPage.Current, "Unable to send right now. Please try again.", 2000);
+                            Toast.Show(MainPage.Current, "Unable to send right now. Please try again.", Toast.SHORT);
                     }
                 }
             }), -1);

@@ -71,7 +71,7 @@ namespace SolroNia.Views {
 		}
 
 		private void MainPage_SizeChanged(object sender, EventArgs e) {
-			if(Device.RuntimePlatform == "iOS") {
+			if(Device.RuntimePlatform == Device.iOS) {
 				Thickness safeZone = Display.GetSafeZone();
 				GrdMain.Padding = new Thickness(safeZone.Left, safeZone.Top, 0, 0);
 				BoxWhite.Margin = BoxBlue.Margin = new Thickness(-safeZone.Left, 0, 0, 0);
@@ -87,7 +87,7 @@ namespace SolroNia.Views {
 
 			if((imgFlags[parameter].Source as FileImageSource).File.EndsWith("L0.png")) {
 				imgFlags[parameter].Source = image + "L1.png";
-				Toast.Show(MainPage.Current, text, 2000);
+				Toast.Show(MainPage.Current, text, Toast.SHORT);
 				imgFlags[parameter].Animate("Pop", (x) => {
 					imgFlags[parameter].Scale = x;
 				}, 1, 0.6, 100, Easing.SinOut, () => {
@@ -97,13 +97,13 @@ namespace SolroNia.Views {
 				});
 			} else {
 				imgFlags[parameter].Source = image + "L0.png";
-				Toast.Show(MainPage.Current, "Removed " + text.Replace("Has ", ""), 2000);
+				Toast.Show(MainPage.Current, "Removed " + text.Replace("Has ", ""), Toast.SHORT);
 			}
 
 			int flagValue = 0;
 			for(int i = 0; i < imgFlags.Count; i++) {
 				if((imgFlags[i].Source as FileImageSource).File.EndsWith("L1.png"))
-					flagValue |= SiteFlags.index[i];
+					flagValue |= SiteFlags.mask[i];
 			}
 			if(BindingContext as Site != null) (BindingContext as Site).flags = flagValue;
 		}

@@ -24,7 +24,7 @@ namespace SolroNia.Views {
             Current = this;
             MainPage.Current.SizeChanged += Current_SizeChanged;
 
-            if ( Device.RuntimePlatform == "UWP" ) {
+            if ( Device.RuntimePlatform == Device.UWP ) {
 
                 WidthRequest = 600;
 
@@ -48,7 +48,7 @@ namespace SolroNia.Views {
         // Account for safe zone
         public void Current_SizeChanged ( object sender, EventArgs e ) {
 
-            if ( Device.RuntimePlatform == "iOS" ) {
+            if ( Device.RuntimePlatform == Device.iOS ) {
 
                 var safeMargins = Display.GetSafeZone ( false );
                 Margin = new Thickness ( Math.Max ( safeMargins.Left, safeMargins.Right ), 0, Math.Max ( safeMargins.Left, safeMargins.Right ), safeMargins.Bottom );

@@ -13,8 +13,7 @@ namespace SolroNia.Droid.Models.Core
         {
             try
             {
-                File i = Android.App.Application.Context.GetFileStreamPath(filename);
-                return i.Exists();
+                return Android.App.Application.Context.GetFileStreamPath(filename).Exists();
             }
             catch (FileNotFoundException e)
             { }

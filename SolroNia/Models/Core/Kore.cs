@@ -104,7 +104,7 @@ namespace SolroNia.Models.Core
 			return text.Trim();
 		}
 
-		public static string HtmlEncode(string str)
+		public static string UrlEncode(string str)
 		{
 			if (str == null) return "";
 			return WebUtility.UrlEncode(str);

@@ -75,9 +75,9 @@ namespace SolroNia.Models.Core
 
 		public static int GetDayFromTimeUTC(int time)
 		{
-			DateTime today = new DateTime(1970, 1, 1);
-			today = today.AddTicks((time + TimeZoneDifference()) * 10000000L);
-			return today.Year * 10000 + today.Month * 100 + today.Day;
+			DateTime date = new DateTime(1970, 1, 1);
+			date = date.AddTicks((time + TimeZoneDifference()) * 10000000L);
+			return date.Year * 10000 + date.Month * 100 + date.Day;
 		}
 
 		public static int TimeZoneDifference()

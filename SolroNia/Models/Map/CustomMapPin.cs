@@ -8,7 +8,7 @@ namespace SolroNia.Models.Map
     public class CustomMapPin : IAnimatable
     {
         // control the anchor to get it to the right spot - https://github.com/xamarin/Xamarin.Forms/issues/5391
-        static readonly ICustomMapPinControls IPinCon = DependencyService.Get<ICustomMapPinControls>();
+        static readonly ICustomMapPinControls pinControls = DependencyService.Get<ICustomMapPinControls>();
 
         public interface ICustomMapPinControls
         {
@@ -19,7 +19,7 @@ namespace SolroNia.Models.Map
         public Site site;                  // link to site model
 
         
-        public object pin = null;           // link to to whatever is used to create the pin in IPinCon for android this is "Marker" and ios "CustomPointAnnotation"
+        public object pin = null;           // link to to whatever is used to create the pin in pinControls for android this is "Marker" and ios "CustomPointAnnotation"
 
         public object markerOptions = null; // will be MarkerOptions for android or null for ios
         public object annotationView = null;// will be AnnotationView for android or mkAnnotationView for ios
@@ -42,7 +42,7 @@ namespace SolroNia.Models.Map
             {
                 site = s;
             }
-            IPinCon.UpdatePin(this);
+            pinControls.UpdatePin(this);
         }
 
         public void Select()
@@ -94,7 +94,7 @@ namespace SolroNia.Models.Map
 
         public void SetAnchor(float x, float y)
         {
-            IPinCon.SetAnchor(Device.RuntimePlatform == Device.iOS ? annotationView : pin, x, y);
+            pinControls.SetAnchor(Device.RuntimePlatform == Device.iOS ? annotationView : pin, x, y);
         }
 
         public void Bounce(bool bounce)

@@ -11,8 +11,8 @@ namespace SolroNia.Models.Map
         {
             try
             {
-                var location = await Geocoding.GetLocationsAsync(address);
-                return location?.FirstOrDefault();
+                var locations = await Geocoding.GetLocationsAsync(address);
+                return locations?.FirstOrDefault();
             }
             catch (FeatureNotSupportedException)
             {
@@ -27,13 +27,8 @@ namespace SolroNia.Models.Map
         {
             try
             {
-                var locs = await Geocoding.GetPlacemarksAsync(lat, lng);
-                var loc = locs?.FirstOrDefault();
-
-                if (loc != null)
-                {
-                    return loc;
-                }
+                var placemarks = await Geocoding.GetPlacemarksAsync(lat, lng);
+                return placemarks?.FirstOrDefault();
             }
             catch (FeatureNotSupportedException)
             {

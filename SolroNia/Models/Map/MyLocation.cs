@@ -55,11 +55,11 @@ namespace SolroNia.Models.Map
                 {
                     try 
                     {
-                        var getLocationFromCache = await Geolocation.GetLastKnownLocationAsync();
+                        var lastKnownLocation = await Geolocation.GetLastKnownLocationAsync();
 
-                        if (getLocationFromCache != null)
+                        if (lastKnownLocation != null)
                         {
-                            UserLocation = new Location(getLocationFromCache.Latitude, getLocationFromCache.Longitude);
+                            UserLocation = new Location(lastKnownLocation.Latitude, lastKnownLocation.Longitude);
 
                             Device.BeginInvokeOnMainThread(() => {
                                 if (moveMap)

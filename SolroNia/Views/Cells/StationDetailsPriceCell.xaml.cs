@@ -50,12 +50,11 @@ namespace SolroNia.Views.Cells
 		{
 			if (p == null)
 			{
-				var p2 = BindingContext as Price;
-				if (p2 != null) p = p2;
+				p = BindingContext as Price;
 				if (p == null)
 				{
 					Toast.Show(MainPage.Current, "Something went wrong.");
-					Task.Run(() => Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=0&price=0&exception=" + Kore.HtmlEncode("Cell 113: p is null")));
+					Task.Run(() => Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=0&price=0&exception=" + Kore.UrlEncode("Cell 113: p is null")));
 					return;
 				}
 			}
@@ -86,7 +85,7 @@ namespace SolroNia.Views.Cells
 			}
 			catch(Exception e)
 			{
-				Task.Run(() => Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=" + p.station.ToString() + "&price=" + p.price.ToString() + "&exception=" + Kore.HtmlEncode("Cell 130: " + e.ToString())));
+				Task.Run(() => Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=" + p.station.ToString() + "&price=" + p.price.ToString() + "&exception=" + Kore.UrlEncode("Cell 130: " + e.ToString())));
 			}
 			try
 			{
@@ -94,7 +93,7 @@ namespace SolroNia.Views.Cells
 			}
 			catch(Exception e)
 			{
-				Task.Run(() => Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=" + p.station.ToString() + "&price=" + p.price.ToString() + "&exception=" + Kore.HtmlEncode("Cell 135: " + e.ToString())));
+				Task.Run(() => Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=" + p.station.ToString() + "&price=" + p.price.ToString() + "&exception=" + Kore.UrlEncode("Cell 135: " + e.ToString())));
 			}
 		}
 		void AnimateText(View v)
@@ -112,7 +111,7 @@ namespace SolroNia.Views.Cells
 			}
 			catch(Exception e)
 			{
-				Task.Run(() => Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=0&price=0&exception=" + Kore.HtmlEncode("Cell 168: " + e.ToString())));
+				Task.Run(() => Downloader.Get(Kore.url + "crash.php?ver=" + Kore.Ver + "&station=0&price=0&exception=" + Kore.UrlEncode("Cell 168: " + e.ToString())));
 				v.AbortAnimation("ScaleTo");
                 v.Scale = 1;
             }
@@ -150,15 +149,14 @@ namespace SolroNia.Views.Cells
 
 		private void BtnLog_Clicked(object sender, EventArgs e)
 		{
-			var t = this.BindingContext as Price;
-			if (t != null)
-				Logbook.Current?.AddToLogbook(t);
+			var price = this.BindingContext as Price;
+			if (price != null)
+				Logbook.Current?.AddToLogbook(price);
 		}
 
 		private void BtnUpdate_Clicked(object sender, EventArgs e)
 		{
-			var x = BindingContext;
-			var p = x as Price;
+			var p = BindingContext as Price;
 			if (p != null)
 			{
 				var howOld = Time.UtcNow() - p.time;
@@ -166,25 +164,25 @@ namespace SolroNia.Views.Cells
 				// report popup, while older ones fall through to the normal update.
 				if (p.source < 0 && howOld < 86400)
 				{
-					string site = "";
+					string agencyName = "";
 					string link = "";
 					if (p.source == -1)
 					{
-						site = "Fuel Watch WA";
+						agencyName = "Fuel Watch WA";
 						link = "https://www.fuelwatch.wa.gov.au/fuelwatch/pages/public/contactFuelWatch.jspx";
 					}
 					else if (p.source == -2)
 					{
-						site = "Fuel Check NSW";
+						agencyName = "Fuel Check NSW";
 						link = "https://www.service.nsw.gov.au/transaction/report-fuel-price-mismatch";
 					}
 					else if (p.source == -3)
 					{
-						site = "the QLD Government";
+						agencyName = "the QLD Government";
 						link = "https://www.resources.qld.gov.au/energy/initiatives/fuel-price-reporting/information-for-motorists/notify-fuel-prices";
 					}
 					var popup = new QuestionPopup("Incorrect Price?",
-					"This price was provided by " + site + ". " +
+					"This price was provided by " + agencyName + ". " +
 					"If you believe the price is incorrect, please notify them using the 'Report' button below.", "Back", "Report", null, (result) =>
 					{
 						if (result == 1)
@@ -201,7 +199,7 @@ namespace SolroNia.Views.Cells
 				}
 				// LblAge starts its pulse 200 ms after LblPrice, so the two animations are
 				// staggered.
-				var popup2 = new UpdatePrice(p, (success) =>
+				var updatePopup = new UpdatePrice(p, (success) =>
 				{
 					if (success)
 					{
@@ -210,7 +208,7 @@ namespace SolroNia.Views.Cells
 						TaskEx.DelayRun(200, () => AnimateText(this.LblAge));
 					}
 				});
-				MainPage.Current.AddPopup(popup2);
+				MainPage.Current.AddPopup(updatePopup);
 			}
 		}
 

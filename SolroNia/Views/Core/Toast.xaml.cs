@@ -75,8 +75,8 @@ namespace SolroNia.Views.Core
         void Frame_SizeChanged(object sender, EventArgs e) {
             // The radius is half the height, capped at 30: a 40-high frame gets 20, an 80-high
             // frame gets 30.
-            double height = Math.Min((sender as Frame).Height * 0.5f, 30);
-            (sender as Frame).CornerRadius = (float)height;
+            double radius = Math.Min((sender as Frame).Height * 0.5f, 30);
+            (sender as Frame).CornerRadius = (float)radius;
         }
     }
 }

@@ -28,7 +28,7 @@ namespace SolroNia.Views.Map
         private bool firstRefresh = true;
         private Position lastCenter = new Position(0, 0);
         private Action<Location> dragPinCallback;
-        private int delayedSaveState;
+        private int delayedUpdateState;
 
         private float lastZoom;
 
@@ -38,7 +38,7 @@ namespace SolroNia.Views.Map
 
             if (!Preferences.Get("shouldShowWelcome", true))
             {
-                var l = MyLocation.FindMyLocationAsync(false, false, MainPage.StartupUri == null);
+                _ = MyLocation.FindMyLocationAsync(false, false, MainPage.StartupUri == null);
             }
 
             if (MainPage.IsGoogleServices)
@@ -68,7 +68,7 @@ namespace SolroNia.Views.Map
 
         public void ShowUserLocation(Location loc)
         {
-            if (Device.RuntimePlatform == "UWP")
+            if (Device.RuntimePlatform == Device.UWP)
             {
                 if (googleMap != null)
                 {
@@ -109,7 +109,7 @@ namespace SolroNia.Views.Map
             dragButtons.Current_SizeChanged(MainPage.Current, null);
             MainPage.Current.AddView(dragButtons);
 
-            delayedSaveState = 0;
+            delayedUpdateState = 0;
 
             if (googleMap != null)
             {
@@ -129,7 +129,7 @@ namespace SolroNia.Views.Map
                 googleMap.IMapCon.StopDragPin();
             }
 
-            delayedSaveState = 0;
+            delayedUpdateState = 0;
 
             isDraggingPin = false;
             if (invoke)
@@ -247,7 +247,7 @@ namespace SolroNia.Views.Map
         {
             currentPins.Add(pin);
 
-            if (Device.RuntimePlatform == "Android")
+            if (Device.RuntimePlatform == Device.Android)
             {
                 if (googleMap != null)
                 {
@@ -320,7 +320,7 @@ namespace SolroNia.Views.Map
                     googleMap.IMapCon.RemoveMapPin(pin.pin);
                 }
 
-                if (Device.RuntimePlatform == "Android")
+                if (Device.RuntimePlatform == Device.Android)
                 {
                     pin.pin = null;
                 }
@@ -363,7 +363,7 @@ namespace SolroNia.Views.Map
                     try
                     {
                         currentPins[i].Bounce(false);
-                        if (Device.RuntimePlatform == "Android")
+                        if (Device.RuntimePlatform == Device.Android)
                         {
                             currentPins[i].pin = null;
                         }
@@ -453,21 +453,21 @@ namespace SolroNia.Views.Map
                 }
                 else
                 {
-                    StartDelayedLocationSave();
+                    StartDelayedMapUpdate();
                 }
             }
         }
 
-        private void StartDelayedLocationSave()
+        private void StartDelayedMapUpdate()
         {
-            if (delayedSaveState == 0)
+            if (delayedUpdateState == 0)
             {
-                delayedSaveState = 1;
+                delayedUpdateState = 1;
                 TaskEx.DelayRun(300, delegate
                 {
-                    if (delayedSaveState == 1)
+                    if (delayedUpdateState == 1)
                     {
-                        delayedSaveState = 0;
+                        delayedUpdateState = 0;
                         if (GetZoomLevel() > Kore.SafeMinZoomLevel)
                         {
                             grdZoomIn.IsVisible = false;
@@ -478,16 +478,16 @@ namespace SolroNia.Views.Map
                             OutOfZoomLevel();
                         }
                     }
-                    else if (delayedSaveState == 2)
+                    else if (delayedUpdateState == 2)
                     {
-                        delayedSaveState = 0;
-                        StartDelayedLocationSave();
+                        delayedUpdateState = 0;
+                        StartDelayedMapUpdate();
                     }
                 });
             }
             else
             {
-                delayedSaveState = 2;
+                delayedUpdateState = 2;
             }
         }
 

@@ -277,8 +277,8 @@ namespace SolroNia.Views.Popups
             var maximum = 0.0;
             for (int itr = 0; itr < prices.Count; itr++)
             {
-                minimum = Math.Min(minimum, (double)prices[itr].price);
-                maximum = Math.Max(maximum, (double)prices[itr].price);
+                minimum = Math.Min(minimum, prices[itr].price);
+                maximum = Math.Max(maximum, prices[itr].price);
             }
 
             minimum -= 50;
@@ -295,9 +295,9 @@ namespace SolroNia.Views.Popups
                 {
                     break;
                 }
-                var priceValue = info.Height - (prices[h].price - minimum) * heightRatio;
+                var priceY = info.Height - (prices[h].price - minimum) * heightRatio;
 
-                canvas.DrawRoundRect(new SKRect(itr * barWidthSpacePixel, (float)priceValue - bottomMargin, itr * barWidthSpacePixel + barWidthPixel, info.Height - bottomMargin + 10), 3 * (float)DeviceDisplay.MainDisplayInfo.Density, 3 * (float)DeviceDisplay.MainDisplayInfo.Density, new SKPaint()
+                canvas.DrawRoundRect(new SKRect(itr * barWidthSpacePixel, (float)priceY - bottomMargin, itr * barWidthSpacePixel + barWidthPixel, info.Height - bottomMargin + 10), 3 * (float)DeviceDisplay.MainDisplayInfo.Density, 3 * (float)DeviceDisplay.MainDisplayInfo.Density, new SKPaint()
                 {
                     Style = SKPaintStyle.Fill,
                     Shader = SKShader.CreateLinearGradient(new SKPoint(0, 0), new SKPoint(0, info.Height * 0.75f), new SKColor[] { SKColors.Red, FuelColor.Blue.ToSKColor() }, new float[] { 0, 1 }, SKShaderTileMode.Clamp),
