@@ -38,10 +38,10 @@ namespace SolroNia.Views
 
                     switch (Device.RuntimePlatform)
                     {
-                        case "iOS":
+                        case Device.iOS:
                             Ad.AdsId = "ca-app-pub-0000000000000000/0000000000";
                             break;
-                        case "Android":
+                        case Device.Android:
                             Ad.AdsId = "ca-app-pub-0000000000000000/1111111111";
 
                             break;

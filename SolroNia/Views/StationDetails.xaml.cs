@@ -344,8 +344,8 @@ namespace SolroNia.Views
                     priceCells[i].BindingContext = p;
 
                     Price pTomorrow = Database.GetPriceWhere(station.id, FuelType.listInOrder[i].id + 100);
-                    int timeForPricesInSeconds = Time.GetDayFromTimeUTC(Time.UtcNow() + 86400);
-                    if (pTomorrow != null && pTomorrow.time == timeForPricesInSeconds)
+                    int tomorrowDay = Time.GetDayFromTimeUTC(Time.UtcNow() + 86400);
+                    if (pTomorrow != null && pTomorrow.time == tomorrowDay)
                     {
                         priceCells[i].ShowTomorrow(pTomorrow);
                         tomorrowPriceFound = true;
@@ -360,10 +360,7 @@ namespace SolroNia.Views
 
         public Site GetCurrentStation()
         {
-            Site station = BindingContext as Site;
-            if (station != null)
-                return station;
-            return null;
+            return BindingContext as Site;
         }
         private void BtnClose_Clicked(object sender, EventArgs e)
         {

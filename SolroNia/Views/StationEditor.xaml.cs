@@ -59,7 +59,7 @@ namespace SolroNia.Views {
 
 				var tapGestureRecognizer = new TapGestureRecognizer();
 				tapGestureRecognizer.CommandParameter = i;
-				tapGestureRecognizer.Tapped += Flag_TappedAsync;
+				tapGestureRecognizer.Tapped += Flag_Tapped;
 				imgFlags[i].GestureRecognizers.Add(tapGestureRecognizer);
 			}
 			if (EntPhone.Text == null)
@@ -80,7 +80,7 @@ namespace SolroNia.Views {
 			}
 		}
 
-		private void Flag_TappedAsync(object sender, EventArgs e) {
+		private void Flag_Tapped(object sender, EventArgs e) {
 			int parameter = (int)((TappedEventArgs)e).Parameter;
 			string text = SiteFlags.description[parameter];
 			string image = SiteFlags.image[parameter];
@@ -412,7 +412,7 @@ namespace SolroNia.Views {
 
 		private void BtnState_Clicked(object sender, EventArgs e) {
 			if(BindingContext is Site site)
-				MainPage.Current.AddPopup(new ListPopup("Choose State", "", State.GetListAsString(), (int)site.state, (int i, object o) => {
+				MainPage.Current.AddPopup(new ListPopup("Choose State", "", State.GetListAsString(), site.state, (int i, object o) => {
 					if(i >= 0)
 						site.state = i;
 				}));

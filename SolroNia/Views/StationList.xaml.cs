@@ -218,9 +218,7 @@ namespace SolroNia.Views
         {
             if (LstStations.SelectedItem != null)
             {
-                object item = LstStations.SelectedItem;
-
-                if (item is Site site)
+                if (LstStations.SelectedItem is Site site)
                 {
                     if (Device.RuntimePlatform != Device.UWP)
                     {

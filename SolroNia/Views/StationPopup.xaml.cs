@@ -132,7 +132,7 @@ namespace SolroNia.Views {
 
                             } catch ( Exception ) {
 
-                                Toast.Show ( MainPage.Current, "Unable to make call.", 2000 );
+                                Toast.Show ( MainPage.Current, "Unable to make call.", Toast.SHORT );
 
                             }
 

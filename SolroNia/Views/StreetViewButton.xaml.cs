@@ -27,11 +27,11 @@ namespace SolroNia.Views
 
         private void MainPage_SizeChanged(object sender, EventArgs e)
         {
-            double matRight = (MainPage.Current.Width - StationPopup.Current.Width) / 2 == 0 ? 15 : (MainPage.Current.Width - StationPopup.Current.Width) / 2;
-            double matBottom = StationPopup.Current.Height + 15;
-            if (Margin.Right != matRight || Margin.Bottom != matBottom)
+            double marginRight = (MainPage.Current.Width - StationPopup.Current.Width) / 2 == 0 ? 15 : (MainPage.Current.Width - StationPopup.Current.Width) / 2;
+            double marginBottom = StationPopup.Current.Height + 15;
+            if (Margin.Right != marginRight || Margin.Bottom != marginBottom)
             {
-                Margin = new Thickness(0, 0, matRight, matBottom);
+                Margin = new Thickness(0, 0, marginRight, marginBottom);
             }
         }
 
