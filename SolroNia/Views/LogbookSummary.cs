@@ -62,8 +62,8 @@ namespace SolroNia.Views {
                         Logbook.Current.CurrentCarVM = null;
                         Toast.Show(MainPage.Current, "Car deleted!", Toast.SHORT);
 
-                        var cards = Database.GetCars();
-                        if (cards == null || (cards != null && cards.Count == 0)) NewCar();
+                        var cars = Database.GetCars();
+                        if (cars == null || (cars != null && cars.Count == 0)) NewCar();
                         else if (Logbook.Current.CurrentCar == null) BtnChangeCar_Clicked(null, null);
                     }), -1);
                 }
@@ -168,7 +168,7 @@ namespace SolroNia.Views {
 		void ImportLogbook(string startingValue = "") {
             MainPage.Current.AddPopup(new InputPopup("Import Car", "Please enter code below to import your car.\nCodes can be obtained by using the Export button on the fuel logbook history tab.", startingValue, "eg. 1149097893", true, 10, null, async (b1, t) => {
                 if (b1 == 0) return;
-                if (t.Length < 10) MainPage.Current.AddPopup(new QuestionPopup("Incorrect Code", "Please enter a valid 10 digit code containing only numbers.", "Close", null, null, (i) => { ImportLogbook(t.ToString()); }), -1);
+                if (t.Length < 10) MainPage.Current.AddPopup(new QuestionPopup("Incorrect Code", "Please enter a valid 10 digit code containing only numbers.", "Close", null, null, (i) => { ImportLogbook(t); }), -1);
                 else if (int.TryParse(t, out int b)) {
                     var cancelImport = false;
                     var loader = new LoadingPopup("Importing", "Please wait...", (cancel) => { cancelImport = cancel; });
@@ -216,7 +216,7 @@ namespace SolroNia.Views {
                     } else {
                         MainPage.Current.AddPopup(new QuestionPopup("Sorry!", "There was an error while importing. Please check your code and try again.", "Close", null, null, null), -1);
                     }
-                } else MainPage.Current.AddPopup(new QuestionPopup("Incorrect Code", "Please enter a valid 10 digit code containing only numbers.", "Close", null, null, (i) => { ImportLogbook(t.ToString()); }), -1);
+                } else MainPage.Current.AddPopup(new QuestionPopup("Incorrect Code", "Please enter a valid 10 digit code containing only numbers.", "Close", null, null, (i) => { ImportLogbook(t); }), -1);
             }), -1);
 		}
 
@@ -238,7 +238,7 @@ namespace SolroNia.Views {
 				var logId = res.Substring(7, res.Length - 7 - 8);
 				MainPage.Current.AddPopup(new QuestionPopup("Export Complete", "Use the button below to save the logbook onto your device.\n\nTo import on a new device:\nOpen SolroNia on the new device, tap Logbook at the bottom, tap 'Change' vehicle, select 'Import', enter code: " + logId + "\n\nThe code and save link will only be valid for 48 hours.\n", "Save CSV", "Close", null, button => {
 					if (button == 0) {
-						var ex = Launcher.OpenAsync(new Uri(Kore.urlLogs + logId + ".csv"));
+						_ = Launcher.OpenAsync(new Uri(Kore.urlLogs + logId + ".csv"));
 					}
 				}), -1);
 			}
