@@ -66,16 +66,16 @@ namespace SolroNia.Models.Core
 			int length = bytes.Length;
 			char[] out1 = new char[(length + 2) / 3 * 4];
 			int oPos = 0, iPos = 0;
-			int fiveShifted = 0x3F;
+			int sixBitMask = 0x3F;
 			while (iPos < length)
 			{
 				byte n1 = (byte)bytes[iPos++];
 				byte n2 = iPos < length ? (byte)bytes[iPos++] : (byte)0;
 				byte n3 = iPos < length ? (byte)bytes[iPos++] : (byte)0;
-				out1[oPos++] = ALPHABET[(n1 >> 2) & fiveShifted];
-				out1[oPos++] = ALPHABET[((n1 << 4) | ((n2 & 0xFF) >> 4)) & fiveShifted];
-				out1[oPos++] = ALPHABET[((n2 << 2) | ((n3 & 0xFF) >> 6)) & fiveShifted];
-				out1[oPos++] = ALPHABET[n3 & fiveShifted];
+				out1[oPos++] = ALPHABET[(n1 >> 2) & sixBitMask];
+				out1[oPos++] = ALPHABET[((n1 << 4) | ((n2 & 0xFF) >> 4)) & sixBitMask];
+				out1[oPos++] = ALPHABET[((n2 << 2) | ((n3 & 0xFF) >> 6)) & sixBitMask];
+				out1[oPos++] = ALPHABET[n3 & sixBitMask];
 			}
 
 			switch (length % 3)
@@ -108,7 +108,7 @@ namespace SolroNia.Models.Core
 			int footers = s.EndsWith(FOOTER + FOOTER) ? 2 : (s.EndsWith(FOOTER) ? 1 : 0);
 
 			char[] out1 = new char[s.Length * 3 / 4 - footers];
-			int eightShifted = 0xFF;
+			int byteMask = 0xFF;
 			int oPos = 0;
 			char[] chars = s.ToCharArray();
 
@@ -117,15 +117,15 @@ namespace SolroNia.Models.Core
 				int n1 = toInt[chars[i]];
 				int n2 = toInt[chars[i + 1]];
 
-				out1[oPos++] = (char)(((n1 << 2) | (n2 >> 4)) & eightShifted);
+				out1[oPos++] = (char)(((n1 << 2) | (n2 >> 4)) & byteMask);
 				if (oPos >= out1.Length) break;
 
 				int n3 = toInt[chars[i + 2]];
-				out1[oPos++] = (char)(((n2 << 4) | (n3 >> 2)) & eightShifted);
+				out1[oPos++] = (char)(((n2 << 4) | (n3 >> 2)) & byteMask);
 				if (oPos >= out1.Length) break;
 
 				int n4 = toInt[chars[i + 3]];
-				out1[oPos++] = (char)(((n3 << 6) | n4) & eightShifted);
+				out1[oPos++] = (char)(((n3 << 6) | n4) & byteMask);
 			}
 
 			return new string(out1);
