@@ -374,7 +374,7 @@ namespace SolroNia.Views
 			if (int.TryParse (EntDiscount.Text.Replace(',', '.'), NumberStyles.Any, cultureInfo, out discount)) h.discount = discount;
 
 			// Total Cost
-			if (string.IsNullOrWhiteSpace (EntTotalCost.Text)) GetTotalCost ();
+			if (string.IsNullOrWhiteSpace (EntTotalCost.Text)) FillTotalCost ();
 			double total;
 			if (double.TryParse (EntTotalCost.Text.Replace(',', '.'), NumberStyles.Any, cultureInfo, out total)) h.cost = total;
 			else { EntTotalCost.ShowError ("Required!"); return; }
@@ -478,7 +478,7 @@ namespace SolroNia.Views
 
 			if (sender == EntDiscount.GetEntry())
 			{
-				GetTotalCost ();
+				FillTotalCost ();
 			}
 		}
 
@@ -509,15 +509,15 @@ namespace SolroNia.Views
 
 			if (sender == EntTotalCost.GetEntry())
 			{
-				GetLitres ();
+				FillLitres ();
 			}
 			else
 			{
-				GetTotalCost ();
+				FillTotalCost ();
 			}
 		}
 
-		void GetTotalCost ()
+		void FillTotalCost ()
 		{
 			double litres; double.TryParse (EntLitres.Text.Replace (',', '.'), NumberStyles.Any, cultureInfo, out litres);
 
@@ -533,7 +533,7 @@ namespace SolroNia.Views
 			EntTotalCost.TextChanged += EntryWithDecimal_TextChanged;
 		}
 
-		void GetLitres ()
+		void FillLitres ()
 		{
 			double tot; double.TryParse (EntTotalCost.Text.Replace (',', '.'), NumberStyles.Any, cultureInfo, out tot);
 

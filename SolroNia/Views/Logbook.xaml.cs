@@ -131,11 +131,11 @@ namespace SolroNia.Views
 
 		public void CalculateEconomy(ObservableCollection<History> history)
 		{
-			int numberOfFuels = 0;
+			int numberOfFullTanks = 0;
 			foreach (var h in history)
-				if (h.full) numberOfFuels++;
+				if (h.full) numberOfFullTanks++;
 
-			if (numberOfFuels > 1)
+			if (numberOfFullTanks > 1)
 			{
 				for (int i = 0; i < history.Count; i++)
 				{
@@ -144,7 +144,7 @@ namespace SolroNia.Views
 					double cost = 0;
 					if (history[i].full)
 					{
-						var ftIndex = GetNextFuelTank(history, i + 1);
+						var ftIndex = GetNextFullTank(history, i + 1);
 						for (int j = i; j <= ftIndex; j++)
 						{
 							if (j > 0 && j > i)
@@ -182,7 +182,7 @@ namespace SolroNia.Views
 			return false;
 		}
 
-		int GetNextFuelTank(ObservableCollection<History> history, int start)
+		int GetNextFullTank(ObservableCollection<History> history, int start)
 		{
 			for (int i = start; i < history.Count; i++)
 				if (history[i].full)

@@ -8,7 +8,7 @@ namespace SolroNia.Views {
 
     public partial class LogbookSummary : ContentView {
 
-        private void BtnDate2_Clicked(object sender, EventArgs e) {
+        private void BtnDateEnd_Clicked(object sender, EventArgs e) {
             int lastDate = Preferences.Get("logbookDateEnd", int.MaxValue);
 
             if (lastDate == int.MaxValue)
@@ -17,12 +17,12 @@ namespace SolroNia.Views {
             DatePickerView view = new DatePickerView(lastDate, (day) => {
                 if (day > 0) {
                     Preferences.Set("logbookDateEnd", day);
-                    LblDate2.Text = Time.DayToString(day);
+                    LblDateEnd.Text = Time.DayToString(day);
                     Logbook.Current.LoadCar(Logbook.Current.CurrentCar, false);
                 }
                 else if (day == -2) {
                     Preferences.Set("logbookDateEnd", int.MaxValue);
-                    LblDate2.Text = "Not set";
+                    LblDateEnd.Text = "Not set";
                     Logbook.Current.LoadCar(Logbook.Current.CurrentCar, false);
                 }
             });

@@ -15,8 +15,8 @@ namespace SolroNia.Views
 {
     public partial class LogbookSummary : ContentView
     {
-        Label LblCarName, LblEdit, LblChangeCar, LblDate1, LblDate2;
-        ButtonGrid BtnDate1, BtnDate2;
+        Label LblCarName, LblEdit, LblChangeCar, LblDateStart, LblDateEnd;
+        ButtonGrid BtnDateStart, BtnDateEnd;
         AbsoluteLayout AbsGraphEcon, AbsGraphDist;
         Xamarin.Forms.ScrollView ScrollGraphEconomy, ScrollGraphDistance;
         BoxView BoxDistance, BoxLitres, BoxCost;
@@ -131,10 +131,10 @@ namespace SolroNia.Views
             Grid.SetColumnSpan(dateGrid, 3);
             Grid.SetRow(dateGrid, 3);
 
-            LblDate1 = CreateDateLabel();
-            BtnDate1 = CreateDateButton(0, LblDate1);
-            BtnDate1.Clicked += BtnDate1_Clicked;
-            dateGrid.Children.Add(BtnDate1);
+            LblDateStart = CreateDateLabel();
+            BtnDateStart = CreateDateButton(0, LblDateStart);
+            BtnDateStart.Clicked += BtnDateStart_Clicked;
+            dateGrid.Children.Add(BtnDateStart);
 
             var lblTo = new Label
             {
@@ -148,10 +148,10 @@ namespace SolroNia.Views
             Grid.SetColumn(lblTo, 1);
             dateGrid.Children.Add(lblTo);
 
-            LblDate2 = CreateDateLabel();
-            BtnDate2 = CreateDateButton(2, LblDate2);
-            BtnDate2.Clicked += BtnDate2_Clicked;
-            dateGrid.Children.Add(BtnDate2);
+            LblDateEnd = CreateDateLabel();
+            BtnDateEnd = CreateDateButton(2, LblDateEnd);
+            BtnDateEnd.Clicked += BtnDateEnd_Clicked;
+            dateGrid.Children.Add(BtnDateEnd);
 
             grid.Children.Add(dateGrid);
 

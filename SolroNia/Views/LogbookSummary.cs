@@ -38,9 +38,9 @@ namespace SolroNia.Views {
             InitializeComponent();
 
 			var dates = Preferences.Get("logbookDateStart", int.MinValue);
-            LblDate1.Text = dates == int.MinValue ? "Not set" : Time.DayToString(dates);
+            LblDateStart.Text = dates == int.MinValue ? "Not set" : Time.DayToString(dates);
             dates = Preferences.Get("logbookDateEnd", int.MaxValue);
-            LblDate2.Text = dates == int.MaxValue ? "Not set" : Time.DayToString(dates);
+            LblDateEnd.Text = dates == int.MaxValue ? "Not set" : Time.DayToString(dates);
 		}
 
         void BtnCar_Clicked(object sender, EventArgs e)
@@ -71,8 +71,8 @@ namespace SolroNia.Views {
         }
 
         public void ResetDateLabels() {
-			LblDate1.Text = "Not set";
-            LblDate2.Text = "Not set";
+			LblDateStart.Text = "Not set";
+            LblDateEnd.Text = "Not set";
         }
 
         void LblEdit_SizeChanged(object sender, EventArgs e) {
@@ -286,7 +286,7 @@ namespace SolroNia.Views {
                 }
 
                 float density = (float)DeviceDisplay.MainDisplayInfo.Density;
-                var degreePerDist = (e.Info.Height - 50) / (float)(maxDist - minDist);
+                var pixelsPerUnit = (e.Info.Height - 50) / (float)(maxDist - minDist);
 
                 canvas.DrawRect(new SKRect(0,0, e.Info.Width, e.Info.Height), graphLine);
                 for (int i = 1; i < 5; i++) {
@@ -301,15 +301,15 @@ namespace SolroNia.Views {
                 // Draw distance
                 var pathDist = new SKPath();
                 if (showDistance) {
-                    pathDist.MoveTo(current - 100, e.Info.Height - 25 - (float)(Logbook.Current.CurrentCarVM.history[1].DistanceBetween - minDist) * degreePerDist);
+                    pathDist.MoveTo(current - 100, e.Info.Height - 25 - (float)(Logbook.Current.CurrentCarVM.history[1].DistanceBetween - minDist) * pixelsPerUnit);
                     for (int h = 0; h < Logbook.Current.CurrentCarVM.history.Count - 1; h++) {
                         canvas.DrawLine(new SKPoint(h * (30 * density), 0), new SKPoint(h * (30 * density), e.Info.Height), graphLine);
 
                         var hh = Logbook.Current.CurrentCarVM.history[h];
                         if (h == 0) {
-                            pathDist.LineTo(current + (h + 0) * (30 * density), e.Info.Height - 25 - (float)(hh.DistanceBetween - minDist) * degreePerDist);
+                            pathDist.LineTo(current + (h + 0) * (30 * density), e.Info.Height - 25 - (float)(hh.DistanceBetween - minDist) * pixelsPerUnit);
                         }
-                        pathDist.LineTo(current + (h + 1) * (30 * density), e.Info.Height - 25 - (float)(hh.DistanceBetween - minDist) * degreePerDist);
+                        pathDist.LineTo(current + (h + 1) * (30 * density), e.Info.Height - 25 - (float)(hh.DistanceBetween - minDist) * pixelsPerUnit);
                     }
                     pathDist.RLineTo(100, e.Info.Height + 100);
                     pathDist.LineTo(current - 100, e.Info.Height + 100);
@@ -320,17 +320,17 @@ namespace SolroNia.Views {
                 // Draw litres
                 var pathLitres = new SKPath();
                 if (showLitres){
-                    degreePerDist = (e.Info.Height - 50) / (float)(maxLitres - minLitres);
+                    pixelsPerUnit = (e.Info.Height - 50) / (float)(maxLitres - minLitres);
                     pathLitres = new SKPath();
-                    pathLitres.MoveTo(current - 100, e.Info.Height - 25 - (float)(Logbook.Current.CurrentCarVM.history[1].litres - minLitres) * degreePerDist);
+                    pathLitres.MoveTo(current - 100, e.Info.Height - 25 - (float)(Logbook.Current.CurrentCarVM.history[1].litres - minLitres) * pixelsPerUnit);
                     for (int h = 0; h < Logbook.Current.CurrentCarVM.history.Count - 1; h++) {
                         canvas.DrawLine(new SKPoint(h * (30 * density), 0), new SKPoint(h * (30 * density), e.Info.Height), graphLine);
 
                         var hh = Logbook.Current.CurrentCarVM.history[h];
                         if (h == 0) {
-                            pathLitres.LineTo(current + (h + 0) * (30 * density), e.Info.Height - 25 - (float)(hh.litres - minLitres) * degreePerDist);
+                            pathLitres.LineTo(current + (h + 0) * (30 * density), e.Info.Height - 25 - (float)(hh.litres - minLitres) * pixelsPerUnit);
                         }
-                        pathLitres.LineTo(current + (h + 1) * (30 * density), e.Info.Height - 25 - (float)(hh.litres - minLitres) * degreePerDist);
+                        pathLitres.LineTo(current + (h + 1) * (30 * density), e.Info.Height - 25 - (float)(hh.litres - minLitres) * pixelsPerUnit);
                     }
                     pathLitres.RLineTo(100, e.Info.Height + 100);
                     pathLitres.LineTo(current - 100, e.Info.Height + 100);
@@ -341,17 +341,17 @@ namespace SolroNia.Views {
                 // Draw cost
                 var pathCost = new SKPath();
                 if (showCost){
-                    degreePerDist = (e.Info.Height - 50) / (float)(maxCost - minCost);
+                    pixelsPerUnit = (e.Info.Height - 50) / (float)(maxCost - minCost);
                     pathCost = new SKPath();
-                    pathCost.MoveTo(current - 100, e.Info.Height - 25 - (float)(Logbook.Current.CurrentCarVM.history[1].cost - minCost) * degreePerDist);
+                    pathCost.MoveTo(current - 100, e.Info.Height - 25 - (float)(Logbook.Current.CurrentCarVM.history[1].cost - minCost) * pixelsPerUnit);
                     for (int h = 0; h < Logbook.Current.CurrentCarVM.history.Count - 1; h++) {
                         canvas.DrawLine(new SKPoint(h * (30 * density), 0), new SKPoint(h * (30 * density), e.Info.Height), graphLine);
 
                         var hh = Logbook.Current.CurrentCarVM.history[h];
                         if (h == 0) {
-                            pathCost.LineTo(current + (h + 0) * (30 * density), e.Info.Height - 25 - (float)(hh.cost - minCost) * degreePerDist);
+                            pathCost.LineTo(current + (h + 0) * (30 * density), e.Info.Height - 25 - (float)(hh.cost - minCost) * pixelsPerUnit);
                         }
-                        pathCost.LineTo(current + (h + 1) * (30 * density), e.Info.Height - 25 - (float)(hh.cost - minCost) * degreePerDist);
+                        pathCost.LineTo(current + (h + 1) * (30 * density), e.Info.Height - 25 - (float)(hh.cost - minCost) * pixelsPerUnit);
                     }
                     pathCost.RLineTo(100, e.Info.Height + 100);
                     pathCost.LineTo(current - 100, e.Info.Height + 100);
@@ -377,7 +377,7 @@ namespace SolroNia.Views {
                 double maxKml = Logbook.Current.CurrentCarVM.maxKmL;
                 double minKml = Logbook.Current.CurrentCarVM.minKmL;
                 float density = (float)DeviceDisplay.MainDisplayInfo.Density;
-                float degreePerKml = (e.Info.Height - 50) / (float)(maxKml - minKml);
+                float pixelsPerKml = (e.Info.Height - 50) / (float)(maxKml - minKml);
 
                 canvas.DrawRect(new SKRect(0, 0, e.Info.Width + 100, e.Info.Height), graphLine);
 
@@ -388,15 +388,15 @@ namespace SolroNia.Views {
                 var path = new SKPath();
                 int index = (AbsGraphEcon.Children.IndexOf(sender as SKCanvasView));
                 float current = 0 - (index * (graphPieceWidth * density));
-                path.MoveTo(current - 100, e.Info.Height - 25 - (float)(Logbook.Current.CurrentCarVM.history[1].kml - minKml) * degreePerKml);
+                path.MoveTo(current - 100, e.Info.Height - 25 - (float)(Logbook.Current.CurrentCarVM.history[1].kml - minKml) * pixelsPerKml);
                 for (int h = 0; h < Logbook.Current.CurrentCarVM.history.Count - 1; h++) {
                     canvas.DrawLine(new SKPoint(h * (30 * density), 0), new SKPoint(h * (30 * density), e.Info.Height), graphLine);
 
                     var hh = Logbook.Current.CurrentCarVM.history[h];
                     if (h == 0) {
-                        path.LineTo(current + (h + 0) * (30 * density), e.Info.Height - 25 - (float)(hh.kml - minKml) * degreePerKml);
+                        path.LineTo(current + (h + 0) * (30 * density), e.Info.Height - 25 - (float)(hh.kml - minKml) * pixelsPerKml);
                     }
-                    path.LineTo(current + (h + 1) * (30 * density), e.Info.Height - 25 - (float)(hh.kml - minKml) * degreePerKml);
+                    path.LineTo(current + (h + 1) * (30 * density), e.Info.Height - 25 - (float)(hh.kml - minKml) * pixelsPerKml);
                 }
                 path.RLineTo(100, e.Info.Height + 100);
                 path.LineTo(current - 100, e.Info.Height + 100);
@@ -418,17 +418,17 @@ namespace SolroNia.Views {
             RefreshDist();
         }
 
-        void BtnDate1_Clicked(object sender, EventArgs e) {
+        void BtnDateStart_Clicked(object sender, EventArgs e) {
             var current = Preferences.Get("logbookDateStart", int.MinValue);
             if (current == int.MinValue) current = Time.NowDay;
             var d = new DatePickerView(current, (day) => {
                 if (day > 0) {
 					Preferences.Set("logbookDateStart", day);
-					LblDate1.Text = Time.DayToString(day);
+					LblDateStart.Text = Time.DayToString(day);
                 	Logbook.Current.LoadCar(Logbook.Current.CurrentCar, false);
                 } else if (day == -2) {
 					Preferences.Set("logbookDateStart", int.MinValue);
-					LblDate1.Text = "Not set";
+					LblDateStart.Text = "Not set";
                 	Logbook.Current.LoadCar(Logbook.Current.CurrentCar, false);
                 }
             });
